@@ -1,0 +1,11 @@
+using CALTANOR.RelayProxy.Connector.Options;
+
+namespace CALTANOR.RelayProxy.Connector.Interfaces;
+
+/// <summary>
+/// Loads connector options from local configuration.
+/// </summary>
+public interface ILocalConnectorConfigProvider
+{
+    Task<ConnectorOptions> GetConfigAsync(CancellationToken token = default);
+}

@@ -1,0 +1,8 @@
+using Microsoft.Extensions.Options;
+
+namespace CALTANOR.RelayProxy.Connector.Options;
+
+[OptionsValidator]
+public partial class ValidateConnectorAuthOptions : IValidateOptions<ConnectorAuthOptions>
+{
+}

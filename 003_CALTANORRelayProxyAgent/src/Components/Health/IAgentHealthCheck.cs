@@ -1,0 +1,11 @@
+using CALTANOR.RelayProxy.Shared.DTO.Agent.Telemetry;
+
+namespace CALTANOR.RelayProxy.Agent.Components.Health;
+
+public interface IAgentHealthCheck : IHealthCheck
+{
+    /// <summary>
+    /// Overload that takes a refresh flag and returns the status together with a long message text.
+    /// </summary>
+    Task<(HealthCheckStatusDto Status, string LongMessage)> CheckHealthAsync(bool forceRefresh, CancellationToken cancellationToken = default);
+}

@@ -1,0 +1,99 @@
+using CALTANOR.RelayProxy.Agent.Components.Persistence;
+using CALTANOR.RelayProxy.Agent.Components.Update;
+using CALTANOR.RelayProxy.Agent.Interfaces;
+using CALTANOR.RelayProxy.ConnectionExchange.Proto;
+using CALTANOR.RelayProxy.ConnectionExchange.Proto.SupervisorIpcService;
+
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.RazorPages;
+
+namespace CALTANOR.RelayProxy.Agent.Pages
+{
+	/// <summary>
+	/// Shows an available agent upgrade and, on post, asks the supervisor process to install it.
+	/// </summary>
+	public class AgentVersionUpgrade : PageModel
+	{
+		private readonly AgentReleaseService _releaseService;
+		private readonly IDataRepository<Agent.Components.Persistence.Models.AgentData> _agentDataRepository;
+		private readonly SupervisorIpcServiceClient _supervisorClient;
+		private readonly TimeProvider _timeProvider;
+
+		public Version CurrentVersion;
+		public bool IsAuthenticated;
+		public Version? TargetVersion;
+
+		public AgentVersionUpgrade(
+			AgentReleaseService releaseService,
+			IDataRepository<Agent.Components.Persistence.Models.AgentData> agentDataRepository,
+			SupervisorIpcServiceClient supervisorClient,
+			TimeProvider timeProvider)
+		{
+			_releaseService = releaseService;
+			_agentDataRepository = agentDataRepository;
+			_supervisorClient = supervisorClient;
+			_timeProvider = timeProvider;
+
+			CurrentVersion = Constants.CurrentAgentVersion;
+		}
+
+		public async Task<IActionResult> OnGetAsync(CancellationToken cancellationToken)
+		{
+			var ad = await _agentDataRepository.GetDataAsync(cancellationToken);
+			// Without authentication the release service is never called and the page shows no
+			// target version.
+			IsAuthenticated = ad.IsAgentAuthenticated(_timeProvider);
+			if (!IsAuthenticated)
+				return Page();
+
+			var lavr = await _releaseService.GetLatestAgentVersionAsync(cancellationToken);
+			if (!lavr.UpdateRequired)
+			{
+				return Page();
+			}
+
+			if (lavr.TargetVersion == null)
+			{
+				return RedirectToPage("/Error", "Errors", new { error = "Invalid Update Version response from server" });
+			}
+
+			// Only a RECOMMENDED target is offered; other statuses show the page with no upgrade.
+			if (lavr.TargetVersion.Status != Shared.DTO.Agent.Update.AgentVersionStatusDto.RECOMMENDED)
+			{
+				return Page();
+			}
+
+			TargetVersion = lavr.TargetVersion.Version;
+			return Page();
+		}
+
+		/// <summary>
+		/// Asks for the latest version again instead of trusting the page state, so the installed
+		/// target is the one the server reports now.
+		/// </summary>
+		public async Task<IActionResult> OnPostPerformUpgradeAsync(CancellationToken cancellationToken)
+		{
+			var lavr = await _releaseService.GetLatestAgentVersionAsync(cancellationToken);
+			if (!lavr.UpdateRequired)
+			{
+				return RedirectToPage("./Index");
+			}
+
+			if (lavr.TargetVersion == null)
+			{
+				return RedirectToPage("./Index");
+			}
+
+			// The installer is fetched first and passed to the supervisor over IPC; a failure
+			// comes back in result.Error, not as an exception.
+			var result = await _supervisorClient.InstallAgentVersionAsync(
+				await _releaseService.GetAgentInstallerAsync(lavr.TargetVersion, cancellationToken),
+				cancellationToken: cancellationToken);
+			if (!result.Success)
+			{
+				return RedirectToPage("./Error", new { title = "Update Error", description = "Update request returned an error: " + result.Error });
+			}
+			return RedirectToPage("./Index");
+		}
+	}
+}

@@ -1,0 +1,52 @@
+using CALTANOR.RelayProxy.Shared.DTO;
+using CALTANOR.RelayProxy.Shared.DTO.Agent;
+using CALTANOR.RelayProxy.Shared.DTO.Agent.Update;
+using CALTANOR.RelayProxy.Shared.DTO.Authentication;
+using CALTANOR.RelayProxy.Shared.DTO.Authentication.OneTimeToken;
+using CALTANOR.RelayProxy.Shared.DTO.ConnectionExchange;
+using CALTANOR.RelayProxy.Shared.DTO.DevTunnel;
+using CALTANOR.RelayProxy.Shared.DTO.Tenant;
+using CALTANOR.RelayProxy.Shared.Models;
+using System.Text.Json.Serialization;
+
+namespace CALTANOR.RelayProxy.Shared
+{
+	// Source-generated serializer context: only the types listed here get compile-time metadata,
+	// so serializing any other type through this context fails at run time rather than falling
+	// back to reflection. Collections are registered separately from their element types because
+	// IEnumerable<T> and IReadOnlyDictionary<string, T> need their own metadata. Property names
+	// are written and read in camel case, so a property Name on the sender matches "name" in the
+	// JSON.
+	[JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]
+	[JsonSerializable(typeof(TokenRequestDto))]
+	[JsonSerializable(typeof(TokenResponseDto))]
+	[JsonSerializable(typeof(DiscoveryDocumentDto))]
+	[JsonSerializable(typeof(TenantDto))]
+	[JsonSerializable(typeof(TenantConnectionDto))]
+	[JsonSerializable(typeof(IEnumerable<TenantConnectionDto>))]
+    [JsonSerializable(typeof(ClientSecretDto))]
+	[JsonSerializable(typeof(TenantConfigDto))]
+	[JsonSerializable(typeof(IEnumerable<TenantDto>))]
+	[JsonSerializable(typeof(RemoteConnectorConfigurationDto))]
+	[JsonSerializable(typeof(DevTunnelConnectionInfoResponseDto))]
+	[JsonSerializable(typeof(DevTunnelTenantInfoDto))]
+	[JsonSerializable(typeof(OttDto))]
+	[JsonSerializable(typeof(OttValidationInfoResponseDto))]
+	[JsonSerializable(typeof(OttAuthRequestDto))]
+	[JsonSerializable(typeof(OttInfoDto))]
+	[JsonSerializable(typeof(IEnumerable<OttInfoDto>))]
+	[JsonSerializable(typeof(AgentDto))]
+	[JsonSerializable(typeof(IEnumerable<AgentDto>))]
+	[JsonSerializable(typeof(TenantAgentsDto))]
+	[JsonSerializable(typeof(AgentUpdateChannelsDto))]
+	[JsonSerializable(typeof(AgentUpdateChannelDto))]
+	[JsonSerializable(typeof(AgentUpdateResponseDto))]
+	[JsonSerializable(typeof(AgentVersionDto))]
+    [JsonSerializable(typeof(IEnumerable<AgentVersionDto>))]
+    [JsonSerializable(typeof(AgentUpdateChannelCreateDto))]
+    [JsonSerializable(typeof(LatestAgentVersionResponseDto))]
+    [JsonSerializable(typeof(IReadOnlyDictionary<string, ListeningTargetInfo>))]
+    public partial class SharedJsonSerializerContext : JsonSerializerContext
+	{
+	}
+}
