@@ -73,8 +73,8 @@ internal partial class TunnelConnectionListener : IConnectionListener
                 try
                 {
                     var document = await discoveryProvider.GetDiscoveryDocumentAsync(cancellationToken);
-                    // The cached token is used here (refresh is false).
-                    var accessToken = await tokenProvider.GetAccessTokenAsync(cancellationToken, refresh: false);
+                    // The cached token is used here (overrideCache is false).
+                    var accessToken = await tokenProvider.GetAccessTokenAsync(cancellationToken, overrideCache: false);
                         
                     Log.EstablishingNewWebSocketConnection(logger, document.WebSocketEndpointV1.ToString());
 

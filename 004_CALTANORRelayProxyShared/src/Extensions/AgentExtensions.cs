@@ -1,6 +1,5 @@
 using System;
 using CALTANOR.RelayProxy.Shared.DTO.Agent;
-using CALTANOR.RelayProxy.Shared.DTO.Notification;
 
 namespace CALTANOR.RelayProxy.Shared.Extensions;
 

@@ -3,7 +3,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using CALTANOR.RelayProxy.Shared.Helper;
 
 namespace CALTANOR.RelayProxy.Shared.DTO.Tenant;
 

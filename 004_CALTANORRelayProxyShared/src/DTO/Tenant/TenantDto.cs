@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Diagnostics.CodeAnalysis;
-using CALTANOR.RelayProxy.Shared.Helper;
 using Microsoft.Extensions.Options;
 
 namespace CALTANOR.RelayProxy.Shared.DTO.Tenant;
