@@ -42,9 +42,9 @@ public static class CliCommands
                     // The main service gets no subcommand, so it starts in agent mode, while the
                     // supervisor passes "supervisor" before the service flag.
                     var agentServiceInfo =
-                        await windowsServices.MainServiceInfo.CreateOrUpdateAsync($"{executablePath}  --windows-service", timeout, startIfNotRunning: true, lifetime.ApplicationStopping);
+                        await windowsServices.MainServiceInfo.CreateOrUpdateAsync($"{executablePath}  --windows-service", timeout, forceStop: true, lifetime.ApplicationStopping);
                     var supervisorService =
-                        await windowsServices.SupervisorServiceInfo.CreateOrUpdateAsync($"{executablePath} supervisor --windows-service", timeout, startIfNotRunning: true, lifetime.ApplicationStopping);
+                        await windowsServices.SupervisorServiceInfo.CreateOrUpdateAsync($"{executablePath} supervisor --windows-service", timeout, forceStop: true, lifetime.ApplicationStopping);
 
                     // Both services are created before either is explicitly started and waited on.
                     await agentServiceInfo.StartWithWaitAsync(timeout, lifetime.ApplicationStopping);
@@ -52,10 +52,10 @@ public static class CliCommands
                     break;
                 case "remove-windows-services":
                     logger.LogInformation("Removing Windows Services");
-                    // Services are deleted with startBeforeDelete set, main service first, then
+                    // Services are deleted with forceStop set, main service first, then
                     // the supervisor.
-                    await windowsServices.MainServiceInfo.DeleteAsync(timeout, startBeforeDelete: true, lifetime.ApplicationStopping);
-                    await windowsServices.SupervisorServiceInfo.DeleteAsync(timeout, startBeforeDelete: true, lifetime.ApplicationStopping);
+                    await windowsServices.MainServiceInfo.DeleteAsync(timeout, forceStop: true, lifetime.ApplicationStopping);
+                    await windowsServices.SupervisorServiceInfo.DeleteAsync(timeout, forceStop: true, lifetime.ApplicationStopping);
                     break;
                 default:
                     throw new ArgumentException($"Unknown helper command {command}");

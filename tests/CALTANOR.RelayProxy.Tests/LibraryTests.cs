@@ -97,23 +97,13 @@ public class LibraryTests
         await hosted.StartAsync(CancellationToken.None);
 
         // The failed first cycle is retried after the short DelayOnError, not the hour-long Delay.
-        await WaitUntil(() => job.Runs == 2 && context.Status == RelayJobStatus.SUCCESS);
+        await TestWeb.WaitUntil(() => job.Runs == 2 && context.Status == RelayJobStatus.SUCCESS);
         Assert.True(context.TryGetLastError(out var error));
         Assert.Equal("first run fails", error.Message);
 
         context.TriggerContinuation();
-        await WaitUntil(() => job.Runs == 3);
+        await TestWeb.WaitUntil(() => job.Runs == 3);
         await hosted.StopAsync(CancellationToken.None);
-    }
-
-    internal static async Task WaitUntil(Func<bool> condition, int seconds = 10)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < end, "condition not met in time");
-            await Task.Delay(20);
-        }
     }
 
     private sealed class FixedConfigProvider(ConnectorOptions options) : ILocalConnectorConfigProvider
@@ -124,25 +114,24 @@ public class LibraryTests
     [Fact]
     public async Task WebSocketConnectionContext_carries_bytes_both_ways_and_ends_when_the_socket_closes()
     {
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseUrls("http://127.0.0.1:0");
-        await using var app = builder.Build();
-        app.UseWebSockets();
         string? seenAuth = null, seenTargets = null;
-        app.Map("/tunnel", async (HttpContext http) =>
+        var (app, address) = await TestWeb.StartAsync(app =>
         {
-            seenAuth = http.Request.Headers.Authorization;
-            var info = http.GetConnectorInformationFromContext();
-            seenTargets = string.Join(",", info.ListeningTargets.Select(t => $"{t.Key}:{t.Value.Type}/{info.AgentId}"));
-            using var socket = await http.WebSockets.AcceptWebSocketAsync();
-            await using var stream = WebSocketStream.Create(socket, WebSocketMessageType.Binary);
-            var buffer = new byte[5];
-            await stream.ReadExactlyAsync(buffer);
-            await stream.WriteAsync(Encoding.ASCII.GetBytes(Encoding.ASCII.GetString(buffer).ToUpperInvariant()));
-            await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+            app.UseWebSockets();
+            app.Map("/tunnel", async (HttpContext http) =>
+            {
+                seenAuth = http.Request.Headers.Authorization;
+                var info = http.GetConnectorInformationFromContext();
+                seenTargets = string.Join(",", info.ListeningTargets.Select(t => $"{t.Key}:{t.Value.Type}/{info.AgentId}"));
+                using var socket = await http.WebSockets.AcceptWebSocketAsync();
+                await using var stream = WebSocketStream.Create(socket, WebSocketMessageType.Binary);
+                var buffer = new byte[5];
+                await stream.ReadExactlyAsync(buffer);
+                await stream.WriteAsync(Encoding.ASCII.GetBytes(Encoding.ASCII.GetString(buffer).ToUpperInvariant()));
+                await socket.CloseAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
+            });
         });
-        await app.StartAsync();
-        var address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First();
+        await using var _ = app;
 
         var agentId = Guid.NewGuid();
         var options = new ConnectorOptions
@@ -166,8 +155,7 @@ public class LibraryTests
         Assert.Equal("HELLO", Encoding.ASCII.GetString(received.ToArray()));
         Assert.Equal("Bearer token-1", seenAuth);
         Assert.Equal($"web:{ConnectorTargetType.CALTANOR_CLOUD_ONLY}/{agentId}", seenTargets);
-        await WaitUntil(() => connection.ConnectionClosed.IsCancellationRequested);
+        await TestWeb.WaitUntil(() => connection.ConnectionClosed.IsCancellationRequested);
         await connection.DisposeAsync();
-        await app.StopAsync();
     }
 }

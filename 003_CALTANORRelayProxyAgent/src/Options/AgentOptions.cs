@@ -1,7 +1,6 @@
 using CALTANOR.RelayProxy.Shared.Attributes;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
-using CALTANOR.RelayProxy.Shared.Util;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.IO;

@@ -2,7 +2,7 @@ using CALTANOR.RelayProxy.Agent.Components.Persistence;
 using CALTANOR.RelayProxy.Agent.Components.Update;
 using CALTANOR.RelayProxy.Agent.Interfaces;
 using CALTANOR.RelayProxy.ConnectionExchange.Proto;
-using CALTANOR.RelayProxy.ConnectionExchange.Proto.SupervisorIpcService;
+using static CALTANOR.RelayProxy.ConnectionExchange.Proto.SupervisorIpcService;
 
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
@@ -57,8 +57,8 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 				return RedirectToPage("/Error", "Errors", new { error = "Invalid Update Version response from server" });
 			}
 
-			// Only a RECOMMENDED target is offered; other statuses show the page with no upgrade.
-			if (lavr.TargetVersion.Status != Shared.DTO.Agent.Update.AgentVersionStatusDto.RECOMMENDED)
+			// Only an AVAILABLE target is offered; other statuses show the page with no upgrade.
+			if (lavr.TargetVersion.Status != Shared.DTO.Agent.Update.AgentVersionStatusDto.AVAILABLE)
 			{
 				return Page();
 			}

@@ -84,21 +84,21 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 			var telemetry = await _client.CollectServerTelemetry(new Uri(caltanorServer.WebConsoleUri), true, cancellationToken);
 			switch (telemetry.ServerStatus)
 			{
-				case CaltanorServerStatusDto.UNREACHABLE:
+				case CaltanorServerStatusDto.NOT_RESPONDING:
 					CaltanorServerStatusClass = "alert alert-danger";
 					CaltanorServerStatus = "Unable to reach the CALTANOR Server";
 					break;
-				case CaltanorServerStatusDto.HEALTHY_PRIMARY_BOOTING:
+				case CaltanorServerStatusDto.STARTING:
 					CaltanorServerStatus = "Server is reachable and starting";
 					break;
 				case CaltanorServerStatusDto.UNHEALTHY:
 					CaltanorServerStatusClass = "alert alert-danger";
 					CaltanorServerStatus = "Server is reachable but unhealthy";
 					break;
-				case CaltanorServerStatusDto.HEALTHY_PRIMARY:
+				case CaltanorServerStatusDto.FULLY_STARTED:
 					CaltanorServerStatus = "Server is reachable and healthy";
 					break;
-				case CaltanorServerStatusDto.UNSUPPORTED:
+				case CaltanorServerStatusDto.WEB_CONSOLE_NOT_SUPPORTED:
 					CaltanorServerStatus = "Server is reachable but does not support data collection by this agent";
 					break;
 				default:

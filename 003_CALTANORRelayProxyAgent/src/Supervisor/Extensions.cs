@@ -6,7 +6,7 @@ using CALTANOR.RelayProxy.Agent.Components.WindowsServiceUtils;
 using CALTANOR.RelayProxy.Agent.Interfaces;
 using CALTANOR.RelayProxy.Agent.Options;
 using CALTANOR.RelayProxy.ConnectionExchange.Proto;
-using CALTANOR.RelayProxy.ConnectionExchange.Proto.SupervisorIpcService;
+using static CALTANOR.RelayProxy.ConnectionExchange.Proto.SupervisorIpcService;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection.Extensions;

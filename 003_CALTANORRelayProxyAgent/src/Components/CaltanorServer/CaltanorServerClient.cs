@@ -56,7 +56,7 @@ public class CaltanorServerClient : ICaltanorServerClient
             return getServerTelemetry;
         }
 
-        // Failures become status values rather than exceptions, so a ProxyError result is also
+        // Failures become status values rather than exceptions, so a NOT_RESPONDING result is also
         // cached for the full duration. An exception the inner call does not catch, such as a
         // timeout cancellation, caches nothing. IMemoryCache does not serialize concurrent misses,
         // so two callers may both query the server.
@@ -87,13 +87,13 @@ public class CaltanorServerClient : ICaltanorServerClient
 
         var telemetry = new CaltanorServerTelemetryDto
         {
-            ServerStatus = CaltanorServerStatusDto.Unavailable
+            ServerStatus = CaltanorServerStatusDto.FULLY_STARTED
         };
 
         if (serverInfoResult.IsError)
         {
-            Result.Result.LogErrorResult(_logger, serverInfoResult.Error);
-            telemetry.ServerStatus = CaltanorServerStatusDto.ProxyError;
+            Result.LogErrorResult(_logger, serverInfoResult.Error);
+            telemetry.ServerStatus = CaltanorServerStatusDto.NOT_RESPONDING;
             return telemetry;
         }
 
@@ -101,7 +101,7 @@ public class CaltanorServerClient : ICaltanorServerClient
         // examined.
         if (serverInfoResult.Value.ServerInfo == null)
         {
-            telemetry.ServerStatus = CaltanorServerStatusDto.UnknownError;
+            telemetry.ServerStatus = CaltanorServerStatusDto.WEB_CONSOLE_NOT_SUPPORTED;
             return telemetry;
         }
 
@@ -113,19 +113,19 @@ public class CaltanorServerClient : ICaltanorServerClient
             MetatoolInitPath = serverInfoResult.Value.ServerInfo.MetatoolInitPath,
         };
 
-        // A 404 from any probe yields UnknownError even when startup answered 503.
+        // A 404 from any probe yields WEB_CONSOLE_NOT_SUPPORTED even when startup answered 503.
         if (serverInfoResult.Value.LivenessProbeResponseCode == HttpStatusCode.NotFound ||
             serverInfoResult.Value.ReadinessProbeResponseCode == HttpStatusCode.NotFound ||
             serverInfoResult.Value.StartupProbeResponseCode == HttpStatusCode.NotFound)
         {
-            telemetry.ServerStatus = CaltanorServerStatusDto.UnknownError;
+            telemetry.ServerStatus = CaltanorServerStatusDto.WEB_CONSOLE_NOT_SUPPORTED;
             return telemetry;
         }
 
         // Starting takes precedence over the liveness and readiness codes.
         if (serverInfoResult.Value.StartupProbeResponseCode == HttpStatusCode.ServiceUnavailable)
         {
-            telemetry.ServerStatus = CaltanorServerStatusDto.Starting;
+            telemetry.ServerStatus = CaltanorServerStatusDto.STARTING;
             return telemetry;
         }
 
@@ -134,7 +134,7 @@ public class CaltanorServerClient : ICaltanorServerClient
 
         if (!probeOk)
         {
-            telemetry.ServerStatus = CaltanorServerStatusDto.Unhealthy;
+            telemetry.ServerStatus = CaltanorServerStatusDto.UNHEALTHY;
         }
 
         return telemetry;
@@ -159,12 +159,12 @@ public class CaltanorServerClient : ICaltanorServerClient
             HttpResponseMessage response = await _client.GetAsync("/api/info", cancellationToken);
 
             // A 404 here still counts as success and carries only the probe codes, so the caller
-            // reports UnknownError rather than ProxyError.
+            // reports WEB_CONSOLE_NOT_SUPPORTED rather than NOT_RESPONDING.
             if (response.StatusCode == HttpStatusCode.NotFound)
             {
                 _logger.LogDebug("Unable to get information from {Url} because CALTANOR Server Version is to old", webConsoleUri);
 
-                return Result.Result.Success(new CaltanorServerMetadata
+                return Result.Success(new CaltanorServerMetadata
                 {
                     StartupProbeResponseCode = startupProbe.StatusCode,
                     ReadinessProbeResponseCode = readyProbe.StatusCode,
@@ -175,8 +175,8 @@ public class CaltanorServerClient : ICaltanorServerClient
             // Any other non-success code becomes an error result, and the probe codes are dropped.
             if (!response.IsSuccessStatusCode)
             {
-                return Result.Result.WithErrorDescription(
-                    Result.Result.Error<CaltanorServerMetadata>("WebConsole Unavailable"),
+                return Result.WithErrorDescription(
+                    Result.Error<CaltanorServerMetadata>("WebConsole Unavailable"),
                     $"WebConsole Info responded with error status code: {response.StatusCode}");
             }
 
@@ -191,7 +191,7 @@ public class CaltanorServerClient : ICaltanorServerClient
                     parseResult.Error.Exception,
                     "Unable to parse WebConsole response, likely this CALTANOR Server version is not supported");
 
-                return Result.Result.Success(new CaltanorServerMetadata
+                return Result.Success(new CaltanorServerMetadata
                 {
                     StartupProbeResponseCode = startupProbe.StatusCode,
                     ReadinessProbeResponseCode = readyProbe.StatusCode,
@@ -199,7 +199,7 @@ public class CaltanorServerClient : ICaltanorServerClient
                 });
             }
 
-            return Result.Result.Success(new CaltanorServerMetadata
+            return Result.Success(new CaltanorServerMetadata
             {
                 ServerInfo = parseResult.Value,
                 StartupProbeResponseCode = startupProbe.StatusCode,
@@ -213,9 +213,9 @@ public class CaltanorServerClient : ICaltanorServerClient
             // propagate to the caller.
             _logger.LogError(exception, "Error while sending request to CALTANOR Server Web Console");
 
-            return Result.Result.WithException(
-                Result.Result.WithErrorDescription(
-                    Result.Result.Error<CaltanorServerMetadata>("WebConsole Unavailable"),
+            return Result.WithException(
+                Result.WithErrorDescription(
+                    Result.Error<CaltanorServerMetadata>("WebConsole Unavailable"),
                     "Error while sending request to the CALTANOR Server WebConsole"),
                 exception);
         }
@@ -238,15 +238,15 @@ public class CaltanorServerClient : ICaltanorServerClient
             // Reached when the body is the JSON literal null.
             if (responseDto == null)
             {
-                return Result.Result.WithErrorDescription(
-                    Result.Result.Error<CaltanorServerInfo>("WebConsole Parse Error"),
+                return Result.WithErrorDescription(
+                    Result.Error<CaltanorServerInfo>("WebConsole Parse Error"),
                     "WebConsole Info page response was not successful");
             }
 
             if (!responseDto.SoftwareVersion.StartsWith(VERSION_STRING_PREFIX))
             {
-                return Result.Result.WithErrorDescription(
-                    Result.Result.Error<CaltanorServerInfo>("WebConsole Parse Error"),
+                return Result.WithErrorDescription(
+                    Result.Error<CaltanorServerInfo>("WebConsole Parse Error"),
                     "Server Software Version is not in the expected format");
             }
 
@@ -257,13 +257,13 @@ public class CaltanorServerClient : ICaltanorServerClient
                 StartedAt = responseDto.ServerStarted,
                 MetatoolInitPath = responseDto.MetaToolPath
             };
-            return Result.Result.Success(result);
+            return Result.Success(result);
         }
         catch (JsonException jsonException)
         {
-            return Result.Result.WithException(
-                Result.Result.WithErrorDescription(
-                    Result.Result.Error<CaltanorServerInfo>("WebConsole Parse Error"),
+            return Result.WithException(
+                Result.WithErrorDescription(
+                    Result.Error<CaltanorServerInfo>("WebConsole Parse Error"),
                     "WebConsole Info page response was not successful"),
                 jsonException);
         }

@@ -201,12 +201,12 @@ public static class MetatoolConfigParser
 
         if (hasMissingKeys)
         {
-            return Result.Result.WithErrorDescription(
-                Result.Result.Error<MetatoolPortConfig>("Keys missing"),
+            return Result.WithErrorDescription(
+                Result.Error<MetatoolPortConfig>("Keys missing"),
                 $"The following keys are missing in the metatool.ini file: {string.Join(", ", missingKeys)}");
         }
 
-        return Result.Result.Success(config);
+        return Result.Success(config);
     }
 
     private static bool IsComment(string line)

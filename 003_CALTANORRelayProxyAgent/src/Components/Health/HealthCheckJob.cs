@@ -45,8 +45,8 @@ namespace CALTANOR.RelayProxy.Agent.Components.Health
 
         public async Task RunCycleAsync(IServiceScope sc, CancellationToken cancellationToken)
         {
-            // Only refreshes health locally; reportToServer is false.
-            await svc.RefreshHealthAsync(reportToServer: false, cancellationToken);
+            // Uses cached check results where they are still valid; forceRefresh is false.
+            await svc.RefreshHealthAsync(forceRefresh: false, cancellationToken);
         }
 
 

@@ -308,7 +308,7 @@ public sealed class HealthCheckService : IDisposable
     {
       state.Result = new HealthCheckResult
       {
-        StatusDto = HealthCheckStatusDto.Error,
+        StatusDto = HealthCheckStatusDto.CRITICAL,
         Title = state.HealthCheck.JobTitle,
         Message = "Unhandled error in health check: " + e.Message,
         HealthCheckType = state.HealthCheck.GetType()

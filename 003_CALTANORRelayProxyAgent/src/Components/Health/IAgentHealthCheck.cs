@@ -5,7 +5,7 @@ namespace CALTANOR.RelayProxy.Agent.Components.Health;
 public interface IAgentHealthCheck : IHealthCheck
 {
     /// <summary>
-    /// Overload that takes a refresh flag and returns the status together with a long message text.
+    /// Overload that takes a refresh flag and returns the status together with a message text.
     /// </summary>
-    Task<(HealthCheckStatusDto Status, string LongMessage)> CheckHealthAsync(bool forceRefresh, CancellationToken cancellationToken = default);
+    Task<(HealthCheckStatusDto HealthCheckStatus, string Message)> CheckHealthAsync(bool forceRefresh, CancellationToken cancellationToken = default);
 }

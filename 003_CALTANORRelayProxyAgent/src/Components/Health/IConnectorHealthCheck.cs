@@ -9,5 +9,5 @@ public interface IConnectorHealthCheck : IHealthCheck
     /// Checks the connector described by the given config, with the same refresh flag and result
     /// shape.
     /// </summary>
-    Task<(HealthCheckStatusDto Status, string LongMessage)> CheckHealthAsync(ConnectorConfig config, bool forceRefresh, CancellationToken cancellationToken = default);
+    Task<(HealthCheckStatusDto HealthCheckStatus, string Message)> CheckHealthAsync(ConnectorConfig config, bool forceRefresh, CancellationToken cancellationToken = default);
 }

@@ -132,7 +132,7 @@ public class ConnectorController(
 
         var tokenResponse = await oneTimeTokenClient.ExchangeOneTimeTokenAsync(
             new OttAuthRequestDto { OneTimeToken = oneTimeToken },
-            agentCredentialsOnly: !isAgentAuthenticated,
+            includeAgentToken: !isAgentAuthenticated,
             cancellationToken
         );
 

@@ -1,6 +1,5 @@
 using CALTANOR.RelayProxy.Agent.Components.Persistence.Models;
 using CALTANOR.RelayProxy.Agent.Interfaces;
-using CALTANOR.RelayProxy.Agent.Manager;
 using CALTANOR.RelayProxy.Utils.RelayBackgroundJob;
 using Microsoft.Extensions.DependencyInjection;
 using System;

@@ -10,6 +10,8 @@ namespace CALTANOR.RelayProxy.Agent.Components.MultitenantConnector
         [Display(Name = "Running")]
         RUNNING,
         [Display(Name = "Stopped")]
-        STOPPED
+        STOPPED,
+        [Display(Name = "Disconnected")]
+        DISCONNECTED
     }
 }

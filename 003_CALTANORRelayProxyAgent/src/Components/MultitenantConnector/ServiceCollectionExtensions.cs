@@ -1,5 +1,4 @@
 using CALTANOR.RelayProxy.Agent.Components.Persistence.Models;
-using CALTANOR.RelayProxy.Agent.Manager;
 using CALTANOR.RelayProxy.Utils.RelayBackgroundJob;
 using Microsoft.Extensions.DependencyInjection;
 

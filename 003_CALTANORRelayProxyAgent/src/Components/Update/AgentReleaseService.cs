@@ -46,7 +46,7 @@ public class AgentReleaseService
   /// <returns>Returns null if the version is unavailable. Returns the downloaded agent installer after a successful download.</returns>
   public async Task<AgentInstaller?> GetAgentInstallerAsync(AgentVersionDto agentVersion, CancellationToken cancellationToken = default)
   {
-    if (agentVersion.Status != AgentVersionStatusDto.Current)
+    if (agentVersion.Status != AgentVersionStatusDto.AVAILABLE)
     {
       logger.LogWarning("Server provided an agent update but the target version is currently unavailable");
       return null;

@@ -2,7 +2,7 @@ using CALTANOR.RelayProxy.Agent.Components.Persistence;
 using CALTANOR.RelayProxy.Agent.Components.Persistence.Models;
 using CALTANOR.RelayProxy.Agent.Interfaces;
 using CALTANOR.RelayProxy.Agent.Options;
-using CALTANOR.RelayProxy.ConnectionExchange.Proto.SupervisorIpcService;
+using static CALTANOR.RelayProxy.ConnectionExchange.Proto.SupervisorIpcService;
 using CALTANOR.RelayProxy.Utils.RelayBackgroundJob;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;

@@ -1,8 +1,6 @@
-using CALTANOR.RelayProxy.Shared.Utilities;
 using CALTANOR.RelayProxy.Shared;
 using CALTANOR.RelayProxy.Agent.Components.Persistence.Models;
 using System.ComponentModel.DataAnnotations;
-using CALTANOR.RelayProxy.Shared.Util;
 
 namespace CALTANOR.RelayProxy.Agent.Pages.Models;
 

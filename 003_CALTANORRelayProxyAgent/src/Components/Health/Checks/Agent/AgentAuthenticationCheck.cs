@@ -28,7 +28,7 @@ public class AgentAuthenticationCheck(
         if (!currentData.IsAgentAuthenticated(timeProvider))
         {
             return (
-                HealthCheckStatusDto.Unknown,
+                HealthCheckStatusDto.SKIPPED,
                 "Agent is currently not authenticated. Please add your first connector to authenticate the agent.");
         }
 
@@ -39,20 +39,20 @@ public class AgentAuthenticationCheck(
             if (await currentData.IsAgentTokenValidAsync(clientFactory, timeProvider, cancellationToken))
             {
                 return (
-                    HealthCheckStatusDto.Healthy,
+                    HealthCheckStatusDto.HEALTHY,
                     "Agent is authenticated and token is valid.");
             }
         }
         catch (HttpRequestException)
         {
             return (
-                HealthCheckStatusDto.Unknown,
+                HealthCheckStatusDto.SKIPPED,
                 "This check has been skipped because the Relay Server is unreachable. Please check your network connection and try again.");
         }
 
         // This is reached only when validation returned false without throwing.
         return (
-            HealthCheckStatusDto.Degraded,
+            HealthCheckStatusDto.DEGRADED,
             "Agent token is invalid. Please re-add a connector with a One-Time-Token to re-authenticate the agent.");
     }
 }

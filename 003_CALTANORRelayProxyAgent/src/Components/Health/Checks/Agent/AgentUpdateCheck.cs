@@ -43,7 +43,7 @@ public class AgentUpdateCheck(
         catch (Exception ex) when (ex is RelayApiException or HttpRequestException)
         {
             return (
-                HealthCheckStatusDto.Unknown,
+                HealthCheckStatusDto.SKIPPED,
                 $"This check has been skipped because communication with the relay server failed: {ex.Message}");
         }
 
@@ -51,14 +51,14 @@ public class AgentUpdateCheck(
         if (versionInfo?.LatestAgentVersion is null)
         {
             return (
-                HealthCheckStatusDto.Unknown,
+                HealthCheckStatusDto.SKIPPED,
                 "This check has been skipped because no Agent version information was found.");
         }
 
-        if (versionInfo.LatestAgentVersion.Status != AgentVersionStatusDto.Enabled)
+        if (versionInfo.LatestAgentVersion.Status != AgentVersionStatusDto.AVAILABLE)
         {
             return (
-                HealthCheckStatusDto.Unknown,
+                HealthCheckStatusDto.SKIPPED,
                 "This check has been skipped because the latest Agent version is currently not available.");
         }
 
@@ -76,10 +76,10 @@ public class AgentUpdateCheck(
         catch (HttpRequestException ex)
         {
             return (
-                HealthCheckStatusDto.Degraded,
+                HealthCheckStatusDto.DEGRADED,
                 $"The Agent is unable to reach the update-server on {versionInfo.LatestAgentVersion.DownloadUrl.Host}. Ensure the URL is reachable and not blocked by a firewall: {ex.Message} ");
         }
 
-        return (HealthCheckStatusDto.Healthy, "The Agent is able to reach the update-server.");
+        return (HealthCheckStatusDto.HEALTHY, "The Agent is able to reach the update-server.");
     }
 }

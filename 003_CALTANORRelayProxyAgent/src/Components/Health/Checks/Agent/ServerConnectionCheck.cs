@@ -34,7 +34,7 @@ public class ServerConnectionCheck(
 
             if (!response.IsSuccessStatusCode)
             {
-                return (HealthCheckStatusDto.Unhealthy, $"Relay server responded with an error status code: {response.StatusCode}");
+                return (HealthCheckStatusDto.CRITICAL, $"Relay server responded with an error status code: {response.StatusCode}");
             }
 
             var content = await response.Content.ReadAsStringAsync(cancellationToken);
@@ -43,16 +43,16 @@ public class ServerConnectionCheck(
             if (!string.Equals(content, "pong"))
             {
                     return (
-                        HealthCheckStatusDto.Unhealthy,
+                        HealthCheckStatusDto.CRITICAL,
                         $"Unexpected response body from Relay server. Expected 'pong', got: {content}. Make sure no proxy is interfering with the request.");
             }
 
-            return (HealthCheckStatusDto.Healthy, "Relay server is reachable.");
+            return (HealthCheckStatusDto.HEALTHY, "Relay server is reachable.");
         }
         catch (Exception ex) when (ex is RelayApiException or HttpRequestException)
         {
             return (
-                HealthCheckStatusDto.Unhealthy,
+                HealthCheckStatusDto.CRITICAL,
                 $"RelayProxy Server responded with an error: {ex.Message}. Please check your Firewall and ensure the Agent can connect to {relayUrl}.");
         }
     }

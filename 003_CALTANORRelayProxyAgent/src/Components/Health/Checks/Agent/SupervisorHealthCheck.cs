@@ -45,9 +45,9 @@ public class SupervisorHealthCheck(
         
         if (result.Success)
         {
-            return (HealthCheckStatusDto.Healthy, "Supervisor is running and reachable.");
+            return (HealthCheckStatusDto.HEALTHY, "Supervisor is running and reachable.");
         }
 
-        return (HealthCheckStatusDto.Degraded, result.Error);
+        return (HealthCheckStatusDto.DEGRADED, result.Error);
     }
 }

@@ -18,10 +18,10 @@ public class TokenStoreHealthCheck(ITokenStore tokenStore) : IAgentHealthCheck
     {
         if (await tokenStore.IsHealthyAsync(cancellationToken))
         {
-            return (HealthCheckStatusDto.Healthy, "Token store is healthy.");
+            return (HealthCheckStatusDto.HEALTHY, "Token store is healthy.");
         }
 
-        return (HealthCheckStatusDto.Unhealthy, "Token store is not healthy. An unhealthy token store can result in the agent no longer being able to connect to the relay server. Please check the logs for errors.");
+        return (HealthCheckStatusDto.CRITICAL, "Token store is not healthy. An unhealthy token store can result in the agent no longer being able to connect to the relay server. Please check the logs for errors.");
 
     }
 }

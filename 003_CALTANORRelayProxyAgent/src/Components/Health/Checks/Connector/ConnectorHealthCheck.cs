@@ -26,7 +26,7 @@ public class ConnectorHealthCheck(
         if (!config.Enabled)
         {
             return Task.FromResult<(HealthCheckStatusDto HealthCheckStatus, string Message)>(
-            (HealthCheckStatusDto.Unknown, "Connector is disabled, skipping check."));
+            (HealthCheckStatusDto.SKIPPED, "Connector is disabled, skipping check."));
         }
 
         // Hosts are looked up by tenant ID, so a config whose tenant has no registered host yields
@@ -35,7 +35,7 @@ public class ConnectorHealthCheck(
         if (host == null)
         {
             return Task.FromResult<(HealthCheckStatusDto HealthCheckStatus, string Message)>(
-            (HealthCheckStatusDto.Unknown, "Connector host not found, skipping check."));
+            (HealthCheckStatusDto.SKIPPED, "Connector host not found, skipping check."));
         }
 
         var status = host.GetConnectorStatus();
@@ -44,17 +44,17 @@ public class ConnectorHealthCheck(
         if (status is ErrorStatus)
         {
             return Task.FromResult<(HealthCheckStatusDto HealthCheckStatus, string Message)>(
-            (HealthCheckStatusDto.Unhealthy, $"Connector is in error state: {status.Description}"));
+            (HealthCheckStatusDto.CRITICAL, $"Connector is in error state: {status.Description}"));
         }
 
         if (status is StartingStatus)
         {
             return Task.FromResult<(HealthCheckStatusDto HealthCheckStatus, string Message)>(
-                (HealthCheckStatusDto.Unknown, "Connector is starting, skipping check."));
+                (HealthCheckStatusDto.SKIPPED, "Connector is starting, skipping check."));
         }
 
         return Task.FromResult<(HealthCheckStatusDto HealthCheckStatus, string Message)>((
-            HealthCheckStatusDto.Healthy,
+            HealthCheckStatusDto.HEALTHY,
             status.Description));
     }
 }

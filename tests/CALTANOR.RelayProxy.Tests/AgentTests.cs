@@ -1,0 +1,166 @@
+using CALTANOR.RelayProxy.Agent;
+using CALTANOR.RelayProxy.Agent.Components.CaltanorServer;
+using CALTANOR.RelayProxy.Agent.Components.Persistence;
+using CALTANOR.RelayProxy.Agent.Components.Persistence.Models;
+using CALTANOR.RelayProxy.Agent.Components.Webinterface;
+using CALTANOR.RelayProxy.Agent.Options;
+using CALTANOR.RelayProxy.Shared.DTO.Agent.Telemetry;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Caching.Memory;
+using Microsoft.Extensions.Logging.Abstractions;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+
+namespace CALTANOR.RelayProxy.Tests;
+
+/// <summary>
+/// The agent program started through its real Program, with a temporary data folder.
+/// </summary>
+public sealed class AgentFactory : WebApplicationFactory<Program>
+{
+    public string DataDirectory { get; } = TestWeb.NewTempDirectory();
+    public string RelayBaseUrl { get; set; } = "http://127.0.0.1:1";
+
+    protected override void ConfigureWebHost(Microsoft.AspNetCore.Hosting.IWebHostBuilder builder)
+    {
+        builder.UseSetting("Agent:ConnectorDataPath", DataDirectory);
+        builder.UseSetting("Agent:ConnectorLogsPath", Path.Combine(DataDirectory, "Logs"));
+        builder.UseSetting("Agent:RelayBaseUrl", RelayBaseUrl);
+    }
+
+    public string DataJson => File.ReadAllText(Path.Combine(DataDirectory, "data.json"));
+}
+
+public class AgentTests
+{
+    [Fact]
+    public async Task Agent_starts_through_Program_and_serves_its_web_interface_on_loopback()
+    {
+        await using var factory = new AgentFactory();
+        factory.UseKestrel();
+        factory.StartServer();
+
+        // Dynamic port mode: the chosen port is stored in data.json and Kestrel listens there.
+        var stored = await new AgentDataStorage(factory.DataDirectory).GetDataAsync();
+        var port = stored.AgentSettings.WebInterface.CurrentDynamicPort;
+        Assert.NotEqual(0, port);
+        using var client = new HttpClient();
+        var response = await client.GetAsync($"http://127.0.0.1:{port}/");
+        Assert.NotEqual(HttpStatusCode.InternalServerError, response.StatusCode);
+    }
+
+    [Fact]
+    public void GetBindingPort_follows_the_port_mode()
+    {
+        using var taken = new TcpListener(IPAddress.Loopback, 0);
+        taken.Start();
+        var takenPort = ((IPEndPoint)taken.LocalEndpoint).Port;
+
+        Assert.Throws<ArgumentException>(() => new WebInterface { PortMode = WebInterfacePortMode.MANUAL }.GetBindingPort());
+        Assert.Throws<SocketException>(() => new WebInterface { PortMode = WebInterfacePortMode.MANUAL, OverridePort = takenPort }.GetBindingPort());
+
+        var free = new WebInterface().GetBindingPort();
+        Assert.Equal(free, new WebInterface { PortMode = WebInterfacePortMode.MANUAL, OverridePort = free }.GetBindingPort());
+        Assert.Equal(free, new WebInterface { CurrentDynamicPort = free }.GetBindingPort());
+        Assert.NotEqual(takenPort, new WebInterface { CurrentDynamicPort = takenPort }.GetBindingPort());
+    }
+
+    [Fact]
+    public async Task AgentDataStorage_round_trips_settings_and_update_window_times()
+    {
+        var dir = TestWeb.NewTempDirectory();
+        var storage = new AgentDataStorage(dir);
+        var data = await storage.GetDataAsync();
+        data.AgentSettings.AgentUpdate.UpdateWindowsStart = new TimeOnly(22, 15);
+        data.AgentSettings.AgentUpdate.UpdateWindowStop = new TimeOnly(3, 45, 10);
+        data.AgentSettings.WebInterface.PortMode = WebInterfacePortMode.MANUAL;
+        data.AgentSettings.WebInterface.OverridePort = 8123;
+        await storage.SaveChangesAsync();
+
+        Assert.Contains("\"22:15:00\"", File.ReadAllText(Path.Combine(dir, "data.json")));
+        var reloaded = await new AgentDataStorage(dir).GetDataAsync();
+        Assert.Equal(data.AgentSettings, reloaded.AgentSettings);
+        Assert.Equal(data.RevisionId, reloaded.RevisionId);
+    }
+
+    private sealed class FixedTime(DateTimeOffset now) : TimeProvider
+    {
+        public override DateTimeOffset GetUtcNow() => now;
+        public override TimeZoneInfo LocalTimeZone => TimeZoneInfo.Utc;
+    }
+
+    [Theory]
+    [InlineData("23:00", "02:00", "23:30", true)]
+    [InlineData("23:00", "02:00", "01:00", true)]
+    [InlineData("23:00", "02:00", "12:00", false)]
+    [InlineData("01:00", "05:30", "03:00", true)]
+    [InlineData("01:00", "05:30", "06:00", false)]
+    public void IsMaintenanceWindow_handles_windows_across_midnight(string start, string stop, string now, bool expected)
+    {
+        var settings = new AgentSettings { AgentUpdate = new AgentUpdateSettings { UpdateWindowsStart = TimeOnly.Parse(start), UpdateWindowStop = TimeOnly.Parse(stop) } };
+        var time = new FixedTime(new DateTimeOffset(2026, 3, 4, 0, 0, 0, TimeSpan.Zero) + TimeOnly.Parse(now).ToTimeSpan());
+        Assert.Equal(expected, settings.IsMaintenanceWindow(time));
+    }
+
+    internal static Action<WebApplication> WebConsole(int startupCode = 200, bool hasInfo = true) => app =>
+    {
+        app.MapGet("/probe/startup", () => Results.StatusCode(startupCode));
+        app.MapGet("/probe/ready", () => Results.Ok());
+        app.MapGet("/probe/live", () => Results.Ok());
+        if (hasInfo)
+            app.MapGet("/api/info", () => Results.Text("""{"SoftwareVersion":"MetaTool Version 10.2.1","MetaToolPath":"C:\\mt\\metatool.ini","ServerStarted":"2026-01-02T10:00:00+02:00"}""", "application/json"));
+    };
+
+    private static CaltanorServerClient NewServerClient() => new(new HttpClient(), NullLogger<CaltanorServerClient>.Instance,
+        new MemoryCache(new MemoryCacheOptions()),
+        new FixedOptionsMonitor<AgentOptions>(new AgentOptions { RelayBaseUrl = "http://127.0.0.1:1", WebInterfaceShortcut = new() }));
+
+    [Fact]
+    public async Task CaltanorServerClient_reports_the_status_the_web_console_gives()
+    {
+        var (good, goodAddress) = await TestWeb.StartAsync(WebConsole());
+        var (old, oldAddress) = await TestWeb.StartAsync(WebConsole(hasInfo: false));
+        var (starting, startingAddress) = await TestWeb.StartAsync(WebConsole(startupCode: 503));
+        await using var _ = good; await using var __ = old; await using var ___ = starting;
+
+        var telemetry = await NewServerClient().CollectServerTelemetry(new Uri(goodAddress), true);
+        Assert.Equal(CaltanorServerStatusDto.FULLY_STARTED, telemetry.ServerStatus);
+        Assert.Equal("10.2.1", telemetry.ServerInfo!.ServerVersion);
+        Assert.Equal(new DateTime(2026, 1, 2, 8, 0, 0), telemetry.ServerInfo.ServerStartedUtc);
+
+        Assert.Equal(CaltanorServerStatusDto.WEB_CONSOLE_NOT_SUPPORTED, (await NewServerClient().CollectServerTelemetry(new Uri(oldAddress), true)).ServerStatus);
+        Assert.Equal(CaltanorServerStatusDto.STARTING, (await NewServerClient().CollectServerTelemetry(new Uri(startingAddress), true)).ServerStatus);
+        Assert.Equal(CaltanorServerStatusDto.NOT_RESPONDING, (await NewServerClient().CollectServerTelemetry(new Uri("http://127.0.0.1:1"), true)).ServerStatus);
+    }
+
+    internal const string SampleMetatoolConfig = """
+        ; sample
+        [ObjektLoader]
+        Server=mt-host
+        Port=8100
+        HTTPSEnabled=1
+        [OwinServer]
+        PortPrivate=8101
+        PortPublic = 8102
+        [WebConsole]
+        Server=*
+        Port=8103
+        """;
+
+    [Fact]
+    public async Task MetatoolConfigParser_reads_the_ports_and_reports_missing_keys()
+    {
+        var parsed = await MetatoolConfigParser.ParseAsync(new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(SampleMetatoolConfig))));
+        Assert.True(parsed.IsSuccess);
+        var target = parsed.Value.ToCaltanorServerTarget();
+        Assert.Equal(("https://mt-host:8100", "https://mt-host:8101", "https://mt-host:8102", "http://localhost:8103"),
+            (target.ObjectLoaderUri, target.OwinPrivateUri, target.OwinPublicUri, target.WebConsoleUri));
+
+        var missing = await MetatoolConfigParser.ParseAsync(new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes("[OwinServer]\nPortPrivate=1\nPortPublic=2"))));
+        Assert.True(missing.IsError);
+        Assert.Equal("The following keys are missing in the metatool.ini file: ObjektLoader:Port, WebConsole:Port", missing.Error.Description);
+    }
+}
