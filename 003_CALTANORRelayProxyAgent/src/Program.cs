@@ -36,7 +36,7 @@ public class Program
         (await dataService.GetDataAsync()).ConfigureDefaultProxy();
         await builder.WebHost.ConfigureAgentWebinterfacePortBindingAsync(dataService);
         builder.Services.AddAgentServices(builder.Configuration);
-        builder.Services.AddRazorPages();
+        builder.Services.AddRazorPages(options => options.RootDirectory = "/src/Pages");
         if (runAsWindowsService)
             builder.Services.AddWindowsService();
 

@@ -78,7 +78,7 @@ public class AddConnectorTarget : PageModel
         if (exists)
         {
             // The duplicate name goes into the query string as part of the error message.
-            return RedirectToPage("/Error", new { ErrorTitle = "Duplicate Target", ErrorMessage = "Target " + targetModel.Name + " already exists" });
+            return RedirectToPage("/Error", new { title = "Duplicate Target", message = "Target " + targetModel.Name + " already exists" });
         }
 
         var target = new Components.Persistence.Models.ConnectorTarget()
@@ -103,8 +103,8 @@ public class AddConnectorTarget : PageModel
     {
         return RedirectToPage("/Error", new
         {
-            ErrorTitle = "Connector not found",
-            ErrorMessage = "No connector for tenant " + tenantId + " found"
+            title = "Connector not found",
+            message = "No connector for tenant " + tenantId + " found"
         });
     }
 }

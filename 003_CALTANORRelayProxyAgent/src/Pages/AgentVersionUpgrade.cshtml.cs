@@ -54,7 +54,7 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 
 			if (lavr.TargetVersion == null)
 			{
-				return RedirectToPage("/Error", "Errors", new { error = "Invalid Update Version response from server" });
+				return RedirectToPage("/Error", "Errors", new { errors = "Invalid Update Version response from server" });
 			}
 
 			// Only an AVAILABLE target is offered; other statuses show the page with no upgrade.
@@ -86,12 +86,20 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 
 			// The installer is fetched first and passed to the supervisor over IPC; a failure
 			// comes back in result.Error, not as an exception.
-			var result = await _supervisorClient.InstallAgentVersionAsync(
-				await _releaseService.GetAgentInstallerAsync(lavr.TargetVersion, cancellationToken),
-				cancellationToken: cancellationToken);
+			SupervisorOperationResult result;
+			try
+			{
+				result = await _supervisorClient.InstallAgentVersionAsync(
+					await _releaseService.GetAgentInstallerAsync(lavr.TargetVersion, cancellationToken),
+					cancellationToken: cancellationToken);
+			}
+			catch (Grpc.Core.RpcException ex)
+			{
+				return RedirectToPage("./Error", new { title = "Update Error", message = "Unable to communicate with supervisor: " + ex.Status.Detail });
+			}
 			if (!result.Success)
 			{
-				return RedirectToPage("./Error", new { title = "Update Error", description = "Update request returned an error: " + result.Error });
+				return RedirectToPage("./Error", new { title = "Update Error", message = "Update request returned an error: " + result.Error });
 			}
 			return RedirectToPage("./Index");
 		}

@@ -53,7 +53,7 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 		{
 			if (string.IsNullOrEmpty(tenantId))
 			{
-				return RedirectToPage("/Error", new { title = "Tenant ID not provided", description = "No tenant ID was provided" });
+				return RedirectToPage("/Error", new { title = "Tenant ID not provided", message = "No tenant ID was provided" });
 			}
 
 			var connectorConfig = await _connectorController.GetConnectorConfigAsync(tenantId);
@@ -163,7 +163,7 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 		{
 			if (MetatoolServerConfig == null || MetatoolServerConfig.Length == 0)
 			{
-				return RedirectToPage("/Error", new { title = "No File provided", description = "No Metatool Config file was provided" });
+				return RedirectToPage("/Error", new { title = "No File provided", message = "No Metatool Config file was provided" });
 			}
 
 			var connectorConfig = await _connectorController.GetConnectorConfigAsync(tenantId);
@@ -176,7 +176,7 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 			var parseResult = await MetatoolConfigParser.ParseAsync(stream);
 			if (!parseResult.IsSuccess)
 			{
-				return RedirectToPage("/Error", new { title = parseResult.Error.Title, description = parseResult.Error.Description });
+				return RedirectToPage("/Error", new { title = parseResult.Error.Title, message = parseResult.Error.Description });
 			}
 
 			// A parse failure redirects with the parser's own title and description.
@@ -188,7 +188,7 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 
 		private IActionResult ConnectorNotFound(string tenantId)
 		{
-			return RedirectToPage("/Error", new { title = "Connector not found", description = $"No connector for tenant {tenantId} found" });
+			return RedirectToPage("/Error", new { title = "Connector not found", message = $"No connector for tenant {tenantId} found" });
 		}
 	}
 }

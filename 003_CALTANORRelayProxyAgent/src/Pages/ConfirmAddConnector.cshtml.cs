@@ -50,12 +50,12 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 			catch (Exception e)
 			{
 				_logger.LogError(e, "An error occured while validating the OneTimeToken");
-				return RedirectToPage("/Error", new { title = "Error validating OneTimeToken", description = e.Message });
+				return RedirectToPage("/Error", new { title = "Error validating OneTimeToken", message = e.Message });
 			}
 
 			if (!result.IsValid)
 			{
-				return RedirectToPage("/Error", new { title = "OneTimeToken Error", description = result.ErrorMessage });
+				return RedirectToPage("/Error", new { title = "OneTimeToken Error", message = result.ErrorMessage });
 			}
 
 			var data = await _dataRepository.GetDataAsync();
@@ -63,7 +63,7 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 			// counts as a duplicate.
 			if (data.ConnectorConfigs.Any(x => string.Equals(x.TenantId, result.TenantId, StringComparison.OrdinalIgnoreCase)))
 			{
-				return RedirectToPage("/Error", new { title = "Connector already exists", description = "A connector for this tenant already exists" });
+				return RedirectToPage("/Error", new { title = "Connector already exists", message = "A connector for this tenant already exists" });
 			}
 
 			OneTimeToken.TokenId = result.TokenId.ToString();
@@ -91,7 +91,7 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 			catch (Exception e)
 			{
 				_logger.LogError(e, "An error occured while adding the connector");
-				return RedirectToPage("/Error", new { title = "Error adding connector", description = e.Message });
+				return RedirectToPage("/Error", new { title = "Error adding connector", message = e.Message });
 			}
 		}
 	}

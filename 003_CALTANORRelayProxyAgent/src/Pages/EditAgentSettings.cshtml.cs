@@ -150,7 +150,16 @@ public class EditAgentSettings : PageModel
             {
                 agentServiceUser.User.Domain = serviceUserModel.Domain;
             }
-            (var valid, var validationError) = _serviceCredValidator.ValidateCredentials(agentServiceUser.User);
+            (bool valid, string? validationError) = (false, null);
+            try
+            {
+                (valid, validationError) = _serviceCredValidator.ValidateCredentials(agentServiceUser.User);
+            }
+            catch (DllNotFoundException ex)
+            {
+                // The logon check needs the Windows security API.
+                validationError = ex.Message;
+            }
             if(!valid)
             {
                 return RedirectToPage("/Error", new
@@ -162,7 +171,15 @@ public class EditAgentSettings : PageModel
 
         }
 
-        var result = await _supervisorClient.SetCurrentServiceUserAsync(agentServiceUser, cancellationToken: cancellationToken);
+        SupervisorOperationResult result;
+        try
+        {
+            result = await _supervisorClient.SetCurrentServiceUserAsync(agentServiceUser, cancellationToken: cancellationToken);
+        }
+        catch (Grpc.Core.RpcException ex)
+        {
+            return RedirectToPage("./Error", new { title = "Error updating service user", message = "Unable to communicate with supervisor: " + ex.Status.Detail });
+        }
         if (!result.Success)
         {
             return RedirectToPage("./Error", new

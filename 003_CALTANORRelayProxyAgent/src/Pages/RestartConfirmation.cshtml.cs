@@ -30,8 +30,16 @@ public class RestartConfirmation : PageModel
     {
         // The service gets 5 seconds to stop and is killed after that. RestartSupervisor also
         // restarts the supervisor, which a service account change requires.
-        var result = await _supervisorClient
-            .RestartAgentServiceAsync(new ServiceRestartOptions { TimeoutSeconds = 5, KillOnTimeout = true, RestartSupervisor = restartSupervisor});
+        SupervisorOperationResult result;
+        try
+        {
+            result = await _supervisorClient
+                .RestartAgentServiceAsync(new ServiceRestartOptions { TimeoutSeconds = 5, KillOnTimeout = true, RestartSupervisor = restartSupervisor});
+        }
+        catch (Grpc.Core.RpcException ex)
+        {
+            return RedirectToPage("./Error", new { title = "Restart Error", message = "Unable to communicate with supervisor: " + ex.Status.Detail });
+        }
         if (!result.Success)
         {
             return RedirectToPage("./Error", new

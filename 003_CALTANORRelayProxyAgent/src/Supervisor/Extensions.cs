@@ -113,6 +113,8 @@ public static class Extensions
             // An empty WebProxy keeps HttpClient.DefaultProxy, which may be set for outbound
             // traffic, off pipe calls.
             handler.Proxy = new WebProxy();
+            // A pipe that nobody serves (no supervisor running) fails the call instead of waiting for ever.
+            handler.ConnectTimeout = TimeSpan.FromSeconds(5);
             var factory = new NamedPipesConnectionFactory(configuration.GetPipeName());
             handler.ConnectCallback = factory.ConnectAsync;
         });

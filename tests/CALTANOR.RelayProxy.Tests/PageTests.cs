@@ -1,0 +1,136 @@
+using CALTANOR.RelayProxy.Agent.Components.Persistence;
+using CALTANOR.RelayProxy.Agent.Components.Persistence.Models;
+using CALTANOR.RelayProxy.Connector.Models;
+using Microsoft.AspNetCore.Mvc.Testing;
+using System.Net;
+using System.Text.RegularExpressions;
+
+namespace CALTANOR.RelayProxy.Tests;
+
+/// <summary>
+/// An agent whose data.json holds one connector, tenant "acme", with one target "web".
+/// </summary>
+public sealed class SeededAgentFactory : IDisposable
+{
+    public AgentFactory Factory { get; } = new();
+
+    public SeededAgentFactory()
+    {
+        var storage = new AgentDataStorage(Factory.DataDirectory);
+        var data = storage.GetDataAsync().GetAwaiter().GetResult();
+        data.ConnectorConfigs.Add(new ConnectorConfig
+        {
+            TenantId = "acme",
+            Enabled = false,
+            Credentials = new TokenCredentials { AccessToken = "a", RefreshToken = "r", ClientId = "acme", AccessTokenExpiration = DateTime.UtcNow, RefreshTokenExpiration = DateTime.UtcNow.AddDays(1) },
+            Targets = [new ConnectorTarget { Name = "web", Url = "http://127.0.0.1:9/" }]
+        });
+        storage.SaveChangesAsync().GetAwaiter().GetResult();
+    }
+
+    public AgentData StoredData => new AgentDataStorage(Factory.DataDirectory).GetDataAsync().GetAwaiter().GetResult();
+
+    public void Dispose() => Factory.Dispose();
+}
+
+public class PageTests(SeededAgentFactory seeded) : IClassFixture<SeededAgentFactory>
+{
+    private HttpClient NewClient(bool followRedirects = true) =>
+        seeded.Factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = followRedirects });
+
+    /// <summary>
+    /// Posts a form of the page at <paramref name="pageUrl"/> with the page's antiforgery token.
+    /// </summary>
+    internal static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string pageUrl, string handler, Dictionary<string, string> fields)
+    {
+        var page = await client.GetStringAsync(pageUrl);
+        fields["__RequestVerificationToken"] = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        var url = pageUrl.Split('?')[0] + (handler == "" ? "" : "?handler=" + handler);
+        return await client.PostAsync(url, new FormUrlEncodedContent(fields));
+    }
+
+    [Fact]
+    public async Task Every_page_opens_and_shows_its_model()
+    {
+        using var client = NewClient(followRedirects: false);
+        var expected = new Dictionary<string, string>
+        {
+            ["/"] = "STOPPED",
+            ["/AddRelayConnector"] = "OneTimeToken.RawToken",
+            ["/EditRelayConnector?tenantId=acme"] = "http://127.0.0.1:9/",
+            ["/AddConnectorTarget?tenantId=acme"] = "TargetModel.Url",
+            ["/ConfigureCaltanorServer?tenantId=acme"] = "MetatoolServerConfig",
+            ["/EditAgentSettings"] = "Unable to communicate with supervisor",
+            ["/AgentVersionUpgrade"] = "Installed version: 1.5.2.0",
+            ["/RestartConfirmation"] = "Restart now",
+            ["/Health"] = "Refresh",
+            ["/Error?title=Caller%20title&message=Caller%20message"] = "Caller message",
+        };
+        foreach (var (url, text) in expected)
+        {
+            var response = await client.GetAsync(url);
+            Assert.True(response.StatusCode == HttpStatusCode.OK, url);
+            Assert.Contains(text, await response.Content.ReadAsStringAsync());
+        }
+    }
+
+    [Fact]
+    public async Task A_target_added_through_the_form_is_listed_and_stored_and_a_duplicate_ends_on_the_error_page()
+    {
+        using var client = NewClient();
+        var fields = new Dictionary<string, string> { ["tenantId"] = "acme", ["TargetModel.Name"] = "api", ["TargetModel.Url"] = "http://127.0.0.1:9/api", ["TargetModel.Type"] = "0" };
+        var response = await PostFormAsync(client, "/AddConnectorTarget?tenantId=acme", "", new(fields));
+        Assert.EndsWith("/EditRelayConnector?TenantId=acme", response.RequestMessage!.RequestUri!.ToString());
+        Assert.Contains("http://127.0.0.1:9/api", await response.Content.ReadAsStringAsync());
+        Assert.Contains(seeded.StoredData.ConnectorConfigs.Single().Targets, t => t.Name == "api");
+
+        var duplicate = await PostFormAsync(client, "/AddConnectorTarget?tenantId=acme", "", new(fields) { ["TargetModel.Name"] = "API" });
+        var errorPage = await duplicate.Content.ReadAsStringAsync();
+        Assert.Contains("Duplicate Target", errorPage);
+        Assert.Contains("Target API already exists", errorPage);
+
+        var invalid = await PostFormAsync(client, "/AddConnectorTarget?tenantId=acme", "", new(fields) { ["TargetModel.Name"] = "no spaces" });
+        Assert.Contains("Name can only contain alphanumeric characters and hyphens.", await invalid.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task The_log_level_form_changes_the_stored_level_and_a_target_can_be_removed()
+    {
+        using var client = NewClient();
+        await PostFormAsync(client, "/EditRelayConnector?tenantId=acme", "UpdateConnectorConfig", new() { ["tenantId"] = "acme", ["logLevel"] = "DEBUG" });
+        Assert.Equal(ConnectorLogLevel.DEBUG, seeded.StoredData.ConnectorConfigs.Single().LogLevel);
+
+        var response = await PostFormAsync(client, "/EditRelayConnector?tenantId=acme", "RemoveTarget", new() { ["tenantId"] = "acme", ["targetName"] = "web" });
+        Assert.DoesNotContain("http://127.0.0.1:9/<", await response.Content.ReadAsStringAsync());
+        Assert.DoesNotContain(seeded.StoredData.ConnectorConfigs.Single().Targets, t => t.Name == "web");
+    }
+
+    [Fact]
+    public async Task Saving_agent_settings_stores_them_and_the_validator_refuses_a_bad_port()
+    {
+        using var client = NewClient();
+        var fields = new Dictionary<string, string>
+        {
+            ["WebInterface.PortMode"] = "MANUAL", ["WebInterface.Port"] = "80",
+            ["UpdateSettings.UpdateWindowsStart"] = "22:00", ["UpdateSettings.UpdateWindowStop"] = "03:00",
+            ["OutboundProxy.ProxyUrl"] = "", ["OutboundProxy.Username"] = "", ["OutboundProxy.Password"] = "",
+        };
+        var refused = await PostFormAsync(client, "/EditAgentSettings", "Save", new(fields));
+        Assert.Contains("The port for the web interface must be between 1024 and 65535", await refused.Content.ReadAsStringAsync());
+
+        var saved = await PostFormAsync(client, "/EditAgentSettings", "Save", new(fields) { ["WebInterface.Port"] = "18080" });
+        Assert.EndsWith("/RestartConfirmation", saved.RequestMessage!.RequestUri!.AbsolutePath);
+        var settings = seeded.StoredData.AgentSettings;
+        Assert.Equal((WebInterfacePortMode.MANUAL, 18080, new TimeOnly(22, 0)), (settings.WebInterface.PortMode, settings.WebInterface.OverridePort, settings.AgentUpdate.UpdateWindowsStart));
+    }
+
+    [Fact]
+    public async Task Restarting_without_a_supervisor_ends_on_the_error_page()
+    {
+        using var client = NewClient();
+        var response = await PostFormAsync(client, "/RestartConfirmation", "", new() { ["restartSupervisor"] = "false" });
+        var page = await response.Content.ReadAsStringAsync();
+        Assert.Contains("Restart Error", page);
+        Assert.Contains("Unable to communicate with supervisor", page);
+    }
+}
