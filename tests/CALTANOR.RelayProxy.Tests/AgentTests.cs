@@ -19,7 +19,7 @@ namespace CALTANOR.RelayProxy.Tests;
 /// <summary>
 /// The agent program started through its real Program, with a temporary data folder.
 /// </summary>
-public sealed class AgentFactory : WebApplicationFactory<Program>
+public sealed class AgentFactory : WebApplicationFactory<Agent.Program>
 {
     public string DataDirectory { get; } = TestWeb.NewTempDirectory();
     public string RelayBaseUrl { get; set; } = "http://127.0.0.1:1";
