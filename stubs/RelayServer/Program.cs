@@ -54,6 +54,7 @@ app.MapPost("/api/v1/token", async (HttpContext context) =>
     {
         case RelayAuthGrantTypes.REFRESH_TOKEN:
             var refreshed = state.Refresh(form["refresh_token"].ToString(), clientId);
+            log.LogInformation("Refresh of client {ClientId}: {Outcome}", clientId, refreshed == null ? "refused" : "new token pair issued");
             return refreshed == null ? Results.Unauthorized() : Results.Ok(refreshed);
         case RelayAuthGrantTypes.CLIENT_CREDENTIALS:
             var client = form["client_secret"].ToString().ToSha512().GetMatchingSecretByHash(c => c.SecretSha512, options.Clients);
@@ -159,7 +160,7 @@ agentApi.MapGet("/update", (HttpContext context, string currentVersion) =>
 
 app.MapGet("/api/v1/agent/version/latest", (HttpContext context) => Results.Ok(new LatestAgentVersionResponseDto { LatestAgentVersion = LatestVersion(context) }));
 
-app.MapGet("/downloads/agent/{version}", (string version) =>
+app.MapMethods("/downloads/agent/{version}", ["GET", "HEAD"], (string version) =>
     options.AgentVersions.Any(v => v.Version == version)
         ? Results.File(System.Text.Encoding.UTF8.GetBytes($"Agent installer {version} (relay stand-in)"), "application/octet-stream", $"CALTANOR.RelayProxy.Agent.Setup-{version}.exe")
         : Results.NotFound());
