@@ -133,4 +133,36 @@ public class PageTests(SeededAgentFactory seeded) : IClassFixture<SeededAgentFac
         Assert.Contains("Restart Error", page);
         Assert.Contains("Unable to communicate with supervisor", page);
     }
+
+    [Fact]
+    public async Task A_Metatool_config_imported_through_the_page_fills_the_target_and_the_connection_check_shows_the_probes_status()
+    {
+        using var client = NewClient();
+        async Task<string> ImportAsync(string config)
+        {
+            var page = await client.GetStringAsync("/ConfigureCaltanorServer?tenantId=acme");
+            using var form = new MultipartFormDataContent
+            {
+                { new StringContent(Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value), "__RequestVerificationToken" },
+                { new StringContent("acme"), "TenantId" },
+                { new StringContent(config), "MetatoolServerConfig", "metatool.ini" }
+            };
+            var response = await client.PostAsync("/ConfigureCaltanorServer?handler=ImportFromMetatoolConfig", form);
+            return await response.Content.ReadAsStringAsync();
+        }
+
+        var imported = await ImportAsync(AgentTests.SampleMetatoolConfig);
+        Assert.Contains("name=\"OwinPublicUri\" value=\"https://mt-host:8102\"", imported);
+        Assert.Contains("name=\"WebConsoleUri\" value=\"http://localhost:8103\"", imported);
+        Assert.Contains("ObjektLoader:Port, OwinServer:PortPublic, WebConsole:Port", await ImportAsync("[OwinServer]\nPortPrivate=1"));
+
+        var (console, consoleAddress) = await TestWeb.StartAsync(AgentTests.WebConsole(startupCode: 503));
+        await using var _ = console;
+        var checkedPage = await PostFormAsync(client, "/ConfigureCaltanorServer?tenantId=acme", "CheckConnection", new()
+        {
+            ["TenantId"] = "acme", ["OwinPrivateUri"] = "http://127.0.0.1:9/a", ["OwinPublicUri"] = "http://127.0.0.1:9/b",
+            ["ObjectLoaderUri"] = "http://127.0.0.1:9/c", ["WebConsoleUri"] = consoleAddress
+        });
+        Assert.Contains("Server is reachable and starting (version 10.2.1)", await checkedPage.Content.ReadAsStringAsync());
+    }
 }

@@ -39,7 +39,7 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 		public string TenantId { get; set; }
 
 		[BindProperty]
-		public IFormFile MetatoolServerConfig { get; set; }
+		public IFormFile? MetatoolServerConfig { get; set; }
 
 		public string CaltanorServerStatus { get; set; }
 
