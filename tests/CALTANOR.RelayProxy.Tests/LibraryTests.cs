@@ -159,3 +159,33 @@ public class LibraryTests
         await connection.DisposeAsync();
     }
 }
+
+public class ConnectorOptionsValidationTests
+{
+    private static ConnectorOptions Options(params Target[] targets) =>
+        new() { CaltanorTenantId = "t1", ServerUrl = "http://127.0.0.1:1", Targets = [.. targets] };
+
+    private static Target Target(string name, string url = "http://127.0.0.1:8000") => new() { Name = name, Url = url };
+
+    [Fact]
+    public void Connector_options_need_valid_target_names_and_urls_and_at_least_one_target()
+    {
+        var validator = new ValidateConnectorOptions();
+        Assert.True(validator.Validate(null, Options(Target("files-1"))).Succeeded);
+        Assert.Contains("Targets[0].Name must match", validator.Validate(null, Options(Target("my files"))).FailureMessage);
+        Assert.Contains("Targets[0].Url must match", validator.Validate(null, Options(Target("files", "ftp://host"))).FailureMessage);
+        Assert.Contains("Targets", validator.Validate(null, Options()).FailureMessage);
+        Assert.StartsWith("The value must be greater than or equal to 00:00:05", validator.Validate(null, new ConnectorOptions
+        {
+            CaltanorTenantId = "t1", ServerUrl = "http://127.0.0.1:1", Targets = [Target("files")], RequestRetryDelayMin = TimeSpan.FromSeconds(1)
+        }).FailureMessage);
+    }
+
+    [Fact]
+    public void Target_names_must_be_unique_ignoring_case_and_the_api_key_is_required()
+    {
+        Assert.Equal("Duplicate target names are not allowed", new ValidateConnectorTargetKeys().Validate(null, Options(Target("files"), Target("FILES"))).FailureMessage);
+        Assert.True(new ValidateConnectorTargetKeys().Validate(null, Options(Target("files"), Target("web"))).Succeeded);
+        Assert.True(new ValidateConnectorAuthOptions().Validate(null, new ConnectorAuthOptions { ApiKey = null! }).Failed);
+    }
+}

@@ -1,8 +1,11 @@
+using CALTANOR.RelayProxy.Connector.Extensions;
 using CALTANOR.RelayProxy.Shared.DTO.Authentication.OneTimeToken;
 using CALTANOR.RelayProxy.Stubs.RelayServer;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using System.Net;
 using System.Net.Http.Json;
 
@@ -106,5 +109,33 @@ public class RelayTests(RelayEnvironment env) : IClassFixture<RelayEnvironment>
 
         await PageTests.PostFormAsync(agent, "/", "StartStopConnector", new() { ["tenantId"] = "beta", ["status"] = "RUNNING" });
         await TestWeb.WaitUntil(() => env.RelayClient.GetAsync("/beta/relay/site/files/hello.txt").Result.StatusCode == HttpStatusCode.ServiceUnavailable);
+    }
+
+    [Fact]
+    public async Task A_standalone_connector_with_client_credentials_gets_its_token_from_the_relay_and_relays_a_request()
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.Configuration.AddInMemoryCollection(new Dictionary<string, string?>
+        {
+            ["Connector:CaltanorTenantId"] = "demo", ["Connector:ApiKey"] = "demo-secret",
+            ["Connector:ServerUrl"] = env.RelayClient.BaseAddress!.ToString(),
+            ["Connector:Targets:0:Name"] = "site", ["Connector:Targets:0:Url"] = env.TargetAddress
+        });
+        builder.Services.AddMemoryCache().AddRelayOptionsConfigProvider().AddRelayClientCredentialsAuth()
+            .AddRelayServerApiClients().AddRelayDiscoveryService().AddRelayYarpServices();
+        builder.WebHost.UseTunnelTransport(new Uri("http://standalone.relay.app"));
+        await using var connector = builder.Build();
+        connector.UseRelayConnector();
+        await connector.StartAsync();
+
+        HttpResponseMessage? relayed = null;
+        var end = DateTime.UtcNow.AddSeconds(20);
+        while (DateTime.UtcNow < end && relayed?.StatusCode != HttpStatusCode.OK)
+        {
+            relayed = await env.RelayClient.GetAsync("/demo/relay/site/files/standalone.txt");
+            await Task.Delay(100);
+        }
+        Assert.Equal("content of standalone.txt", await relayed!.Content.ReadAsStringAsync());
+        await connector.StopAsync();
     }
 }
