@@ -8,8 +8,6 @@ using CALTANOR.RelayProxy.Shared.Extensions;
 using CALTANOR.RelayProxy.Utils.RelayBackgroundJob;
 using CALTANOR.RelayProxy.Utils.Result;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting.Server;
-using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;

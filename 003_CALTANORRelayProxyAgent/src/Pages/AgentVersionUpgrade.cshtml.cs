@@ -95,7 +95,7 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 			}
 			catch (Grpc.Core.RpcException ex)
 			{
-				return RedirectToPage("./Error", new { title = "Update Error", message = "Unable to communicate with supervisor: " + ex.Status.Detail });
+				return RedirectToPage("./Error", new { title = "Update Error", message = "Unable to communicate with supervisor: " + ex.Status.DebugException?.GetBaseException().Message });
 			}
 			if (!result.Success)
 			{

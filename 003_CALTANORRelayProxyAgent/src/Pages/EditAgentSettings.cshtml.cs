@@ -150,16 +150,7 @@ public class EditAgentSettings : PageModel
             {
                 agentServiceUser.User.Domain = serviceUserModel.Domain;
             }
-            (bool valid, string? validationError) = (false, null);
-            try
-            {
-                (valid, validationError) = _serviceCredValidator.ValidateCredentials(agentServiceUser.User);
-            }
-            catch (DllNotFoundException ex)
-            {
-                // The logon check needs the Windows security API.
-                validationError = ex.Message;
-            }
+            (var valid, var validationError) = _serviceCredValidator.ValidateCredentials(agentServiceUser.User);
             if(!valid)
             {
                 return RedirectToPage("/Error", new
@@ -178,7 +169,7 @@ public class EditAgentSettings : PageModel
         }
         catch (Grpc.Core.RpcException ex)
         {
-            return RedirectToPage("./Error", new { title = "Error updating service user", message = "Unable to communicate with supervisor: " + ex.Status.Detail });
+            return RedirectToPage("./Error", new { title = "Error updating service user", message = "Unable to communicate with supervisor: " + ex.Status.DebugException?.GetBaseException().Message });
         }
         if (!result.Success)
         {

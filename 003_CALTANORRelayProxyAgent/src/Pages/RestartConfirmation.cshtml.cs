@@ -38,7 +38,7 @@ public class RestartConfirmation : PageModel
         }
         catch (Grpc.Core.RpcException ex)
         {
-            return RedirectToPage("./Error", new { title = "Restart Error", message = "Unable to communicate with supervisor: " + ex.Status.Detail });
+            return RedirectToPage("./Error", new { title = "Restart Error", message = "Unable to communicate with supervisor: " + ex.Status.DebugException?.GetBaseException().Message });
         }
         if (!result.Success)
         {
