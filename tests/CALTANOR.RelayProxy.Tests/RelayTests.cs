@@ -53,6 +53,21 @@ public sealed class RelayEnvironment : IAsyncLifetime
         return await added.Content.ReadAsStringAsync();
     }
 
+    /// <summary>
+    /// Sends the public request until a tunnel answers it with 200, for at most 20 seconds.
+    /// </summary>
+    public async Task<HttpResponseMessage> RelayOnceTunnelIsOpenAsync(string path)
+    {
+        var end = DateTime.UtcNow.AddSeconds(20);
+        var relayed = await RelayClient.GetAsync(path);
+        while (DateTime.UtcNow < end && relayed.StatusCode != HttpStatusCode.OK)
+        {
+            await Task.Delay(100);
+            relayed = await RelayClient.GetAsync(path);
+        }
+        return relayed;
+    }
+
     public async Task DisposeAsync()
     {
         Agent.Dispose();
@@ -96,14 +111,8 @@ public class RelayTests(RelayEnvironment env) : IClassFixture<RelayEnvironment>
         var index = await PageTests.PostFormAsync(agent, "/", "StartStopConnector", new() { ["tenantId"] = "beta", ["status"] = "STOPPED" });
         Assert.Contains("RUNNING", await index.Content.ReadAsStringAsync());
 
-        HttpResponseMessage? relayed = null;
-        var end = DateTime.UtcNow.AddSeconds(20);
-        while (DateTime.UtcNow < end && relayed?.StatusCode != HttpStatusCode.OK)
-        {
-            relayed = await env.RelayClient.GetAsync("/beta/relay/site/files/hello.txt?x=1");
-            await Task.Delay(100);
-        }
-        Assert.Equal(HttpStatusCode.OK, relayed!.StatusCode);
+        var relayed = await env.RelayOnceTunnelIsOpenAsync("/beta/relay/site/files/hello.txt?x=1");
+        Assert.Equal(HttpStatusCode.OK, relayed.StatusCode);
         Assert.Equal("content of hello.txt", await relayed.Content.ReadAsStringAsync());
         Assert.Equal(HttpStatusCode.NotFound, (await env.RelayClient.GetAsync("/beta/relay/other/x")).StatusCode);
 
@@ -128,14 +137,8 @@ public class RelayTests(RelayEnvironment env) : IClassFixture<RelayEnvironment>
         connector.UseRelayConnector();
         await connector.StartAsync();
 
-        HttpResponseMessage? relayed = null;
-        var end = DateTime.UtcNow.AddSeconds(20);
-        while (DateTime.UtcNow < end && relayed?.StatusCode != HttpStatusCode.OK)
-        {
-            relayed = await env.RelayClient.GetAsync("/demo/relay/site/files/standalone.txt");
-            await Task.Delay(100);
-        }
-        Assert.Equal("content of standalone.txt", await relayed!.Content.ReadAsStringAsync());
+        var relayed = await env.RelayOnceTunnelIsOpenAsync("/demo/relay/site/files/standalone.txt");
+        Assert.Equal("content of standalone.txt", await relayed.Content.ReadAsStringAsync());
         await connector.StopAsync();
     }
 }
