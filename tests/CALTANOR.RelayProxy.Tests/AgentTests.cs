@@ -31,7 +31,7 @@ public sealed class AgentFactory : WebApplicationFactory<Agent.Program>
         builder.UseSetting("Agent:RelayBaseUrl", RelayBaseUrl);
     }
 
-    public string DataJson => File.ReadAllText(Path.Combine(DataDirectory, "data.json"));
+    public AgentData StoredData => new AgentDataStorage(DataDirectory).GetDataAsync().GetAwaiter().GetResult();
 }
 
 public class AgentTests

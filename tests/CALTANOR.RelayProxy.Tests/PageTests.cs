@@ -28,7 +28,7 @@ public sealed class SeededAgentFactory : IDisposable
         storage.SaveChangesAsync().GetAwaiter().GetResult();
     }
 
-    public AgentData StoredData => new AgentDataStorage(Factory.DataDirectory).GetDataAsync().GetAwaiter().GetResult();
+    public AgentData StoredData => Factory.StoredData;
 
     public void Dispose() => Factory.Dispose();
 }
@@ -48,6 +48,13 @@ public class PageTests(SeededAgentFactory seeded) : IClassFixture<SeededAgentFac
         var url = pageUrl.Split('?')[0] + (handler == "" ? "" : "?handler=" + handler);
         return await client.PostAsync(url, new FormUrlEncodedContent(fields));
     }
+
+    internal static Task<HttpResponseMessage> SaveCaltanorServerAsync(HttpClient client, string tenantId, string webConsoleUri) =>
+        PostFormAsync(client, $"/ConfigureCaltanorServer?tenantId={tenantId}", "SaveCaltanorServer", new()
+        {
+            ["TenantId"] = tenantId, ["OwinPrivateUri"] = "http://127.0.0.1:9/private", ["OwinPublicUri"] = "http://127.0.0.1:9/public",
+            ["ObjectLoaderUri"] = "http://127.0.0.1:9/loader", ["WebConsoleUri"] = webConsoleUri
+        });
 
     [Fact]
     public async Task Every_page_opens_and_shows_its_model()
@@ -164,5 +171,18 @@ public class PageTests(SeededAgentFactory seeded) : IClassFixture<SeededAgentFac
             ["ObjectLoaderUri"] = "http://127.0.0.1:9/c", ["WebConsoleUri"] = consoleAddress
         });
         Assert.Contains("Server is reachable and starting (version 10.2.1)", await checkedPage.Content.ReadAsStringAsync());
+    }
+
+    [Fact]
+    public async Task A_saved_CALTANOR_Server_is_stored_with_its_four_URIs_and_Delete_removes_it()
+    {
+        using var client = NewClient();
+        await SaveCaltanorServerAsync(client, "acme", "http://127.0.0.1:9/console");
+        var saved = seeded.StoredData.ConnectorConfigs.Single().CaltanorServerTarget!;
+        Assert.Equal(("http://127.0.0.1:9/private", "http://127.0.0.1:9/public", "http://127.0.0.1:9/loader", "http://127.0.0.1:9/console"),
+            (saved.OwinPrivateUri, saved.OwinPublicUri, saved.ObjectLoaderUri, saved.WebConsoleUri));
+
+        await PostFormAsync(client, "/ConfigureCaltanorServer?tenantId=acme", "DeleteCaltanorServer", new() { ["tenantId"] = "acme" });
+        Assert.Null(seeded.StoredData.ConnectorConfigs.Single().CaltanorServerTarget);
     }
 }
