@@ -44,8 +44,7 @@ public class AgentTests
         factory.StartServer();
 
         // Dynamic port mode: the chosen port is stored in data.json and Kestrel listens there.
-        var stored = await new AgentDataStorage(factory.DataDirectory).GetDataAsync();
-        var port = stored.AgentSettings.WebInterface.CurrentDynamicPort;
+        var port = factory.StoredData.AgentSettings.WebInterface.CurrentDynamicPort;
         Assert.NotEqual(0, port);
         using var client = new HttpClient();
         var response = await client.GetAsync($"http://127.0.0.1:{port}/");

@@ -38,13 +38,16 @@ public class PageTests(SeededAgentFactory seeded) : IClassFixture<SeededAgentFac
     private HttpClient NewClient(bool followRedirects = true) =>
         seeded.Factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = followRedirects });
 
+    private static string AntiforgeryToken(string page) =>
+        Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+
     /// <summary>
     /// Posts a form of the page at <paramref name="pageUrl"/> with the page's antiforgery token.
     /// </summary>
     internal static async Task<HttpResponseMessage> PostFormAsync(HttpClient client, string pageUrl, string handler, Dictionary<string, string> fields)
     {
         var page = await client.GetStringAsync(pageUrl);
-        fields["__RequestVerificationToken"] = Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        fields["__RequestVerificationToken"] = AntiforgeryToken(page);
         var url = pageUrl.Split('?')[0] + (handler == "" ? "" : "?handler=" + handler);
         return await client.PostAsync(url, new FormUrlEncodedContent(fields));
     }
@@ -150,7 +153,7 @@ public class PageTests(SeededAgentFactory seeded) : IClassFixture<SeededAgentFac
             var page = await client.GetStringAsync("/ConfigureCaltanorServer?tenantId=acme");
             using var form = new MultipartFormDataContent
             {
-                { new StringContent(Regex.Match(page, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value), "__RequestVerificationToken" },
+                { new StringContent(AntiforgeryToken(page)), "__RequestVerificationToken" },
                 { new StringContent("acme"), "TenantId" },
                 { new StringContent(config), "MetatoolServerConfig", "metatool.ini" }
             };
