@@ -1,10 +1,13 @@
 using CALTANOR.RelayProxy.Agent;
 using CALTANOR.RelayProxy.Agent.Components.CaltanorServer;
+using CALTANOR.RelayProxy.Agent.Components.Health.Checks.Agent;
 using CALTANOR.RelayProxy.Agent.Components.Persistence;
 using CALTANOR.RelayProxy.Agent.Components.Persistence.Models;
 using CALTANOR.RelayProxy.Agent.Components.Webinterface;
 using CALTANOR.RelayProxy.Agent.Options;
+using CALTANOR.RelayProxy.Shared;
 using CALTANOR.RelayProxy.Shared.DTO.Agent.Telemetry;
+using CALTANOR.RelayProxy.Shared.DTO.Agent.Update;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -135,6 +138,40 @@ public class AgentTests
         Assert.Equal(CaltanorServerStatusDto.NOT_RESPONDING, (await NewServerClient().CollectServerTelemetry(new Uri("http://127.0.0.1:1"), true)).ServerStatus);
     }
 
+    private sealed class ShortTimeoutClients : IHttpClientFactory
+    {
+        public HttpClient CreateClient(string name) => new() { Timeout = TimeSpan.FromMilliseconds(500) };
+    }
+
+    [Fact]
+    public async Task Agent_health_checks_report_a_relay_that_times_out_or_answers_without_JSON_instead_of_throwing()
+    {
+        static Task Silent(HttpContext context) => Task.Delay(Timeout.Infinite, context.RequestAborted);
+        var (relay, relayAddress) = await TestWeb.StartAsync(app =>
+        {
+            app.MapGet("/api/v1/agent/ping", Silent);
+            app.MapGet("/api/v1/agent/version/latest", () => Results.Text("<html>proxy sign-in</html>", "text/html"));
+        });
+        var (updates, updatesAddress) = await TestWeb.StartAsync(app =>
+        {
+            app.MapGet("/api/v1/agent/version/latest", (HttpContext context) => Results.Json(new LatestAgentVersionResponseDto
+            {
+                LatestAgentVersion = new AgentVersionDto
+                {
+                    Version = new Version(9, 0), GithubTagName = "v9.0", DownloadUrl = new Uri($"http://{context.Request.Host}/setup.exe"),
+                    Status = AgentVersionStatusDto.AVAILABLE, Type = AgentVersionTypeDto.STABLE, CreatedAt = DateTime.UtcNow
+                }
+            }, SharedJsonSerializerContext.Default.LatestAgentVersionResponseDto));
+            app.MapMethods("/setup.exe", ["HEAD"], Silent);
+        });
+        await using var _ = relay; await using var __ = updates;
+        static FixedOptionsMonitor<AgentOptions> Relay(string address) => new(new AgentOptions { RelayBaseUrl = address, WebInterfaceShortcut = new() });
+
+        Assert.Equal(HealthCheckStatusDto.CRITICAL, (await new ServerConnectionCheck(new ShortTimeoutClients(), Relay(relayAddress)).CheckHealthAsync(true)).HealthCheckStatus);
+        Assert.Equal(HealthCheckStatusDto.SKIPPED, (await new AgentUpdateCheck(new ShortTimeoutClients(), Relay(relayAddress)).CheckHealthAsync(true)).HealthCheckStatus);
+        Assert.Equal(HealthCheckStatusDto.DEGRADED, (await new AgentUpdateCheck(new ShortTimeoutClients(), Relay(updatesAddress)).CheckHealthAsync(true)).HealthCheckStatus);
+    }
+
     internal const string SampleMetatoolConfig = """
         ; sample
         [ObjektLoader]
@@ -152,13 +189,20 @@ public class AgentTests
     [Fact]
     public async Task MetatoolConfigParser_reads_the_ports_and_reports_missing_keys()
     {
-        var parsed = await MetatoolConfigParser.ParseAsync(new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(SampleMetatoolConfig))));
+        static Task<Utils.Result.ResultType<MetatoolPortConfig>> Parse(string config) =>
+            MetatoolConfigParser.ParseAsync(new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes(config))));
+        var parsed = await Parse(SampleMetatoolConfig);
         Assert.True(parsed.IsSuccess);
         var target = parsed.Value.ToCaltanorServerTarget();
         Assert.Equal(("https://mt-host:8100", "https://mt-host:8101", "https://mt-host:8102", "http://localhost:8103"),
             (target.ObjectLoaderUri, target.OwinPrivateUri, target.OwinPublicUri, target.WebConsoleUri));
 
-        var missing = await MetatoolConfigParser.ParseAsync(new StreamReader(new MemoryStream(Encoding.UTF8.GetBytes("[OwinServer]\nPortPrivate=1\nPortPublic=2"))));
+        // The loader's wildcard (all interfaces) is reached on localhost, by the Owin endpoints and the console fallback too.
+        var wildcard = (await Parse("[ObjektLoader]\nServer=*\nPort=1\n[OwinServer]\nPortPrivate=2\nPortPublic=3\n[WebConsole]\nPort=4")).Value.ToCaltanorServerTarget();
+        Assert.Equal(("http://localhost:1", "http://localhost:2", "http://localhost:3", "http://localhost:4"),
+            (wildcard.ObjectLoaderUri, wildcard.OwinPrivateUri, wildcard.OwinPublicUri, wildcard.WebConsoleUri));
+
+        var missing = await Parse("[OwinServer]\nPortPrivate=1\nPortPublic=2");
         Assert.True(missing.IsError);
         Assert.Equal("The following keys are missing in the metatool.ini file: ObjektLoader:Port, WebConsole:Port", missing.Error.Description);
     }

@@ -8,6 +8,7 @@ using CALTANOR.RelayProxy.Connector.Extensions;
 using CALTANOR.RelayProxy.Connector.Interfaces;
 using CALTANOR.RelayProxy.Connector.Models;
 using CALTANOR.RelayProxy.Connector.Services;
+using CALTANOR.RelayProxy.Shared.DTO.Agent.Telemetry;
 using CALTANOR.RelayProxy.Shared.DTO.Authentication.OneTimeToken;
 using CALTANOR.RelayProxy.Stubs.RelayServer;
 using CALTANOR.RelayProxy.Utils.RelayBackgroundJob;
@@ -16,6 +17,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
 using System.Net;
@@ -152,6 +154,26 @@ public class RelayTests(RelayEnvironment env) : IClassFixture<RelayEnvironment>
     }
 
     [Fact]
+    public async Task A_connector_host_that_stopped_is_run_again_by_the_monitoring_job_and_a_stopped_connector_closes_its_log_file()
+    {
+        using var agent = env.Agent.CreateClient();
+        await env.AddAndStartConnectorAsync(agent, "again");
+        await PageTests.PostFormAsync(agent, "/EditRelayConnector?tenantId=again", "UpdateConnectorConfig", new() { ["tenantId"] = "again", ["logLevel"] = "TRACE" });
+        Assert.Equal(HttpStatusCode.OK, (await env.RelayOnceTunnelIsOpenAsync("/again/relay/site/files/first.txt")).StatusCode);
+
+        await env.Agent.Services.GetRequiredService<IConnectorHostRepository<ConnectorConfig, ConnectorHost>>().GetHost("again")!.StopAsync();
+        Assert.Equal(HttpStatusCode.OK, (await env.RelayOnceTunnelIsOpenAsync("/again/relay/site/files/second.txt")).StatusCode);
+
+        await PageTests.PostFormAsync(agent, "/", "StartStopConnector", new() { ["tenantId"] = "again", ["status"] = "RUNNING" });
+        var logFile = Directory.GetFiles(Path.Combine(env.Agent.DataDirectory, "Logs", "again")).Single();
+        await TestWeb.WaitUntil(() =>
+        {
+            try { File.Open(logFile, FileMode.Open, FileAccess.Read, FileShare.None).Dispose(); return true; }
+            catch (IOException) { return false; }
+        });
+    }
+
+    [Fact]
     public async Task A_standalone_connector_with_client_credentials_gets_its_token_from_the_relay_and_relays_a_request()
     {
         var builder = WebApplication.CreateSlimBuilder();
@@ -180,9 +202,15 @@ public class RelayTests(RelayEnvironment env) : IClassFixture<RelayEnvironment>
         await env.AddAndStartConnectorAsync(agent, "tele");
         var agentId = env.Agent.StoredData.AgentCredentials!.ClientId;
         var received = env.Relay.Services.GetRequiredService<RelayState>().LastTelemetry;
+        var logged = new TelemetryLogMessage { Message = "logged before the cycle", Level = LogLevel.Warning };
+        env.Agent.Services.GetRequiredService<TelemetryLogStore>().Add(logged);
+        await Task.Delay(50);
 
         env.Agent.Services.GetRequiredService<IRelayJobContext<AgentTelemetryJob, AgentTelemetryJobState>>().TriggerContinuation();
-        await TestWeb.WaitUntil(() => received.TryGetValue(agentId, out var telemetry) && telemetry.ConnectorProcesses.Any(p => p.TenantId == "tele" && p.IsRunning));
+        await TestWeb.WaitUntil(() => received.TryGetValue(agentId, out var telemetry) && telemetry.ConnectorProcesses.Any(p => p.TenantId == "tele" && p.IsRunning)
+            && telemetry.Logs.Any(l => l.Message == logged.Message));
+        // The relay reads each log with the time it was logged at.
+        Assert.Equal(logged.Timestamp, received[agentId].Logs.Single(l => l.Message == logged.Message).Timestamp);
     }
 
     [Fact]
@@ -254,6 +282,17 @@ public class TokenRefreshTests(RelayEnvironment env) : IClassFixture<RelayEnviro
         await env.Agent.Services.GetRequiredService<ConnectorController>().StartConnectorAsync("gamma");
         await TestWeb.WaitUntil(() => StoresANewLivePair("gamma", issuedConnector));
         Assert.Equal(HttpStatusCode.Unauthorized, await env.StatusWithTokenAsync("/api/v1/connector/configuration", issuedConnector.AccessToken));
+    }
+
+    [Fact]
+    public async Task Agent_clients_asked_for_at_once_refresh_in_turn_each_with_the_refresh_token_stored_before()
+    {
+        using var agent = env.Agent.CreateClient();
+        await AddConnectorWithDueTokensAsync(agent, "epsilon");
+        var factory = env.Agent.Services.GetRequiredService<AgentAuthClientFactory>();
+
+        await Task.WhenAll(factory.CreateClientAsync(), factory.CreateClientAsync());
+        Assert.Equal(HttpStatusCode.OK, await env.StatusWithTokenAsync("/api/v1/agent/info", env.Agent.StoredData.AgentCredentials!.AccessToken));
     }
 
     [Fact]

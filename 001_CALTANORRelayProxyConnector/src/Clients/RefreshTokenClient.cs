@@ -37,7 +37,7 @@ internal class RefreshTokenClient : IAccessTokenProvider, IDisposable
             return tokens.AccessToken;
         }
 
-        var newTokenResult = await RefreshTokenAsync(ctx);
+        var newTokenResult = await RefreshTokenAsync(ctx, overrideCache ? tokens.AccessToken : null);
         return newTokenResult.AccessToken;
     }
 
@@ -46,7 +46,7 @@ internal class RefreshTokenClient : IAccessTokenProvider, IDisposable
         semaphore.Dispose();
     }
 
-    private async Task<Models.TokenCredentials> RefreshTokenAsync(CancellationToken ctx)
+    private async Task<Models.TokenCredentials> RefreshTokenAsync(CancellationToken ctx, string? rejectedAccessToken = null)
     {
         // The semaphore ensures that the code locks the refresh function in case there are multiple parallel relay connections, preventing a race condition
         // then, a recheck is done to see if another process already refreshed and wrote the new credentials to disk
@@ -59,8 +59,8 @@ internal class RefreshTokenClient : IAccessTokenProvider, IDisposable
             var existingCred = await _tokenStore.GetTokensAsync(ctx);
 
             // Rechecked under the lock, so callers that queued behind a refresh reuse the new
-            // token instead of refreshing again.
-            if (!existingCred.AccessTokenExpired(_timeProvider))
+            // token instead of refreshing again; a token the caller saw rejected is refreshed.
+            if (!existingCred.AccessTokenExpired(_timeProvider) && existingCred.AccessToken != rejectedAccessToken)
             {
                 // Another relay connection already refreshed the token
                 return existingCred;

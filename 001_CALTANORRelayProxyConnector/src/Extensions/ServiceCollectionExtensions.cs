@@ -47,9 +47,8 @@ public static class ServiceCollectionExtensions
         {
             new ClusterConfig
             {
-                // This ClusterId differs from the route's "initial", so the route does not point
-                // at this cluster.
-                ClusterId = "intial",
+                // The route's cluster.
+                ClusterId = "initial",
             }
         };
 

@@ -41,10 +41,20 @@ public static class WebApplicationExtensions
         }
 
 
-        // Loads the proxy configuration once at startup without blocking; unlike the change
-        // handler, an exception here is not caught or logged.
+        // Loads the proxy configuration once at startup without blocking; like the change
+        // handler, an exception here is logged.
         var configUpdater = app.Services.GetRequiredService<YarpConfigUpdater>();
-        _ = Task.Run(async () => await configUpdater.UpdateConfigAsync());
+        _ = Task.Run(async () =>
+        {
+            try
+            {
+                await configUpdater.UpdateConfigAsync();
+            }
+            catch (Exception ex)
+            {
+                app.Services.GetRequiredService<ILogger<YarpConfigUpdater>>().LogError(ex, "Failed to load the initial YARP configuration");
+            }
+        });
         return app;
     }
 }

@@ -165,11 +165,13 @@ public class SupervisorRpcServer : SupervisorIpcService.SupervisorIpcServiceBase
             });
         }
 
-        // The signature is checked on the file at this path; the installer is started from the
-        // same path one second later.
+        // The file is held open without write or delete sharing from before its signature is
+        // checked until the installer has started, so the file that is started is the one checked.
+        var installerFile = File.Open(installer.InstallerPath, FileMode.Open, FileAccess.Read, FileShare.Read);
         var (signatureValid, signatureError) = installer.ValidateSignature();
         if (!signatureValid)
         {
+            installerFile.Dispose();
             return Task.FromResult(new SupervisorOperationResult
             {
                 Success = false,
@@ -185,6 +187,7 @@ public class SupervisorRpcServer : SupervisorIpcService.SupervisorIpcServiceBase
         // outcome is never reported back.
         _ = Task.Run(async () =>
         {
+            await using var heldInstallerFile = installerFile;
             await Task.Delay(1000);
             var chainProc = new Process();
             chainProc.StartInfo.FileName = installer.InstallerPath;

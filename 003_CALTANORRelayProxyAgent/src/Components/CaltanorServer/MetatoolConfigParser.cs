@@ -92,7 +92,7 @@ public static class MetatoolConfigParser
                 // loader.
                 if (string.Equals(key, "Server", StringComparison.OrdinalIgnoreCase))
                 {
-                    string serverName = value.Trim();
+                    string serverName = ParseServerName(value);
                     config.ObjectLoaderEndpoint.Hostname = serverName;
                     config.OwinPrivateEndpoint.Hostname = serverName;
                     config.OwinPublicEndpoint.Hostname = serverName;

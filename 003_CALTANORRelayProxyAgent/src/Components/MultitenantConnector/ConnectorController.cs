@@ -285,9 +285,8 @@ public class ConnectorController(
         if (requiresRestart && hostRepository.GetHost(newConnectorConfig.TenantId) != null)
         {
             await hostRepository.StopAsync(newConnectorConfig.TenantId, cancellationToken);
-            // Starts from the passed config, not the stored one, so its credentials and other
-            // fields are what the host receives.
-            await hostRepository.StartAsync(newConnectorConfig, cancellationToken);
+            // Starts from the stored config, into which the changes above were merged.
+            await hostRepository.StartAsync(currentConfig, cancellationToken);
         }
     }
 

@@ -27,7 +27,8 @@ namespace CALTANOR.RelayProxy.Agent.Components.MultitenantConnector
     /// </summary>
     public class ConnectorHost : IAsyncDisposable
     {
-        private readonly WebApplication connectorHost;
+        private WebApplication connectorHost;
+        private readonly ConnectorConfig config;
 
         private readonly IDataRepository<AgentData> dataRepository;
         private readonly IOptionsMonitor<AgentOptions> optionsMonitor;
@@ -44,6 +45,7 @@ namespace CALTANOR.RelayProxy.Agent.Components.MultitenantConnector
             this.optionsMonitor = optionsMonitor;
             this.dataRepository = dataRepository;
             TenantId = config.TenantId;
+            this.config = config;
 
             // The web application is built here but not run; nothing connects to the relay until
             // StartAsync is called.
@@ -131,8 +133,8 @@ namespace CALTANOR.RelayProxy.Agent.Components.MultitenantConnector
                 .MinimumLevel.ControlledBy(logLevelSwitch)
                 .CreateLogger();
 
-            // dispose is false, so disposing the host does not dispose this logger.
-            builder.Logging.AddSerilog(log, dispose: false);
+            // dispose is true, so disposing the host disposes this logger and closes its file.
+            builder.Logging.AddSerilog(log, dispose: true);
 
             
             // The second argument 400 is passed through to the tunnel transport unchanged.
@@ -154,6 +156,12 @@ namespace CALTANOR.RelayProxy.Agent.Components.MultitenantConnector
             if (IsRunning())
             {
                 return Task.CompletedTask;
+            }
+
+            // A run disposes its application when it ends, so a host that ran before gets a new one.
+            if (connectorRunTask != null)
+            {
+                connectorHost = CreateWebApplication(config);
             }
 
             // we need this to keep the application alive,
@@ -263,8 +271,8 @@ namespace CALTANOR.RelayProxy.Agent.Components.MultitenantConnector
 
 
         /// <summary>
-        /// A host that stopped or faulted counts as not running, which allows StartAsync to call
-        /// RunAsync again on the same instance.
+        /// A host that stopped or faulted counts as not running, which allows StartAsync to run
+        /// the same instance again with a new application.
         /// </summary>
         public bool IsRunning()
         {

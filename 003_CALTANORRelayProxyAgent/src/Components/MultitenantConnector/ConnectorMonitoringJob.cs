@@ -37,13 +37,13 @@ namespace CALTANOR.RelayProxy.Agent.Components.MultitenantConnector
             // ensure we stop all connector which are not configured anymore
             foreach ((var _, var host) in connectorHosts)
             {
-                // A host whose tenant is no longer configured is stopped but kept in the
-                // repository. This check is case-sensitive, while repository keys ignore case.
-                if (data.ConnectorConfigs.All(c => c.TenantId != host.TenantId))
+                // A host whose tenant is no longer configured is stopped and removed from the
+                // repository. Like the repository keys, this check ignores case.
+                if (data.ConnectorConfigs.All(c => !string.Equals(c.TenantId, host.TenantId, StringComparison.OrdinalIgnoreCase)))
                 {
                     // The second loop never touches this host again, because it only visits
                     // configured tenants.
-                    await host.StopAsync(cancellationToken);
+                    await hostRepository.StopAsync(host.TenantId, cancellationToken);
                 }
             }
 

@@ -71,7 +71,8 @@ public class AgentAuthClientFactory
         TokenResponseDto? tokenResponse;
         try
         {
-            // Re-check credentials in case another thread already refreshed the token while we were waiting
+            // Re-read and re-check credentials in case another thread already refreshed the token while we were waiting
+            credentials = await tokenStore.GetTokensAsync(cancellationToken: cancellationToken);
             if (!credentials.AccessTokenExpired(timeProvider))
             {
                 // Has been refreshed by others, proceed with these credentials and return
@@ -82,23 +83,23 @@ public class AgentAuthClientFactory
             // an Authorization header before a token exists.
             var refreshClient = clientFactory.CreateClient();
             tokenResponse = await RefreshTokenAsync(cancellationToken, credentials, refreshClient);
+
+            // Update tokens with new access token and new refresh token (to avoid overwriting a valid new token, maybe provided otherwise)
+            await tokenStore.SaveTokensAsync(new TokenCredentials
+            {
+                AccessToken = tokenResponse.AccessToken,
+                RefreshToken = tokenResponse.RefreshToken,
+                ClientId = credentials.ClientId,
+                RefreshTokenExpiration = tokenResponse.RefreshTokenExpirationTime,
+                AccessTokenExpiration = tokenResponse.ExpirationTime
+            }, cancellationToken);
         }
         finally
         {
-            // Released before the tokens are saved, so a waiting caller can enter before the new
-            // credentials are persisted.
+            // Released after the tokens are saved, so a waiting caller re-reads the new
+            // credentials.
             semaphore.Release();
         }
-
-        // Update tokens with new access token and new refresh token (to avoid overwriting a valid new token, maybe provided otherwise)
-        await tokenStore.SaveTokensAsync(new TokenCredentials
-        {
-            AccessToken = tokenResponse.AccessToken,
-            RefreshToken = tokenResponse.RefreshToken,
-            ClientId = credentials.ClientId,
-            RefreshTokenExpiration = tokenResponse.RefreshTokenExpirationTime,
-            AccessTokenExpiration = tokenResponse.ExpirationTime
-        }, cancellationToken);
 
         // The client gets the freshly issued token directly rather than rereading the store.
         return ConfigureClient(client, tokenResponse.AccessToken);

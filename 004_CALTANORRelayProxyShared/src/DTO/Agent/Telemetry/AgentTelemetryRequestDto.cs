@@ -143,5 +143,5 @@ public class TelemetryLogMessage
     /// <summary>
     ///     Timestamp of the log message.
     /// </summary>
-    public DateTime Timestamp { get; } = DateTime.UtcNow;
+    public DateTime Timestamp { get; init; } = DateTime.UtcNow;
 }

@@ -3,6 +3,7 @@ using CALTANOR.RelayProxy.Connector.Exceptions;
 using CALTANOR.RelayProxy.Shared;
 using CALTANOR.RelayProxy.Shared.DTO.Agent.Telemetry;
 using CALTANOR.RelayProxy.Shared.DTO.Agent.Update;
+using System.Text.Json;
 
 using Microsoft.Extensions.Options;
 
@@ -40,7 +41,7 @@ public class AgentUpdateCheck(
                 SharedJsonSerializerContext.Default.LatestAgentVersionResponseDto,
                 cancellationToken);
         }
-        catch (Exception ex) when (ex is RelayApiException or HttpRequestException)
+        catch (Exception ex) when (ex is RelayApiException or HttpRequestException or JsonException or TaskCanceledException { InnerException: TimeoutException })
         {
             return (
                 HealthCheckStatusDto.SKIPPED,
@@ -70,10 +71,10 @@ public class AgentUpdateCheck(
             var response = await client.SendAsync(request, cancellationToken);
 
             // A non-success status throws here, so it reaches the Degraded branch just as a
-            // network failure does.
+            // network failure or a timeout does.
             response.EnsureSuccessStatusCode();
         }
-        catch (HttpRequestException ex)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException { InnerException: TimeoutException })
         {
             return (
                 HealthCheckStatusDto.DEGRADED,

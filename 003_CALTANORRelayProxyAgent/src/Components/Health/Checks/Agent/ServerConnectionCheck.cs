@@ -49,7 +49,7 @@ public class ServerConnectionCheck(
 
             return (HealthCheckStatusDto.HEALTHY, "Relay server is reachable.");
         }
-        catch (Exception ex) when (ex is RelayApiException or HttpRequestException)
+        catch (Exception ex) when (ex is RelayApiException or HttpRequestException or TaskCanceledException { InnerException: TimeoutException })
         {
             return (
                 HealthCheckStatusDto.CRITICAL,
