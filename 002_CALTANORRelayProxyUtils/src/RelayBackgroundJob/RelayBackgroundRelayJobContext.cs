@@ -47,9 +47,13 @@ internal class RelayBackgroundRelayJobContext<TJob> : IRelayJobContext<TJob>, IV
         Status = RelayJobStatus.RUNNING;
 
         // JobCompletedTask has been completed -> assume continuation and core task are already completed.
-        if (GetStatus(tcs.Version) is not ValueTaskSourceStatus.Pending)
+        // Under the same lock as TriggerContinuation, so the two never reset at once.
+        lock (sync)
         {
-            tcs.Reset();
+            if (GetStatus(tcs.Version) is not ValueTaskSourceStatus.Pending)
+            {
+                tcs.Reset();
+            }
         }
     }
 

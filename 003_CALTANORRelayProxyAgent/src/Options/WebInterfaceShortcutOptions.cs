@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations;
 namespace CALTANOR.RelayProxy.Agent.Options;
 
 /// <summary>
-/// IconPath is stored as an absolute path, resolved against the process working directory when set.
+/// IconPath is stored as an absolute path, resolved against the install folder when set.
 /// </summary>
 public class WebInterfaceShortcutOptions
 {
@@ -11,5 +11,5 @@ public class WebInterfaceShortcutOptions
     [Required]
     public string DisplayName { get; set; } = null!;
     [Required]
-    public string IconPath { get {return fullIconPath!;} set { fullIconPath = Path.GetFullPath(value); } }
+    public string IconPath { get {return fullIconPath!;} set { fullIconPath = Path.GetFullPath(value, AppContext.BaseDirectory); } }
 }

@@ -19,7 +19,7 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 			if (options.AgentUpdate.UpdateWindowsStart > options.AgentUpdate.UpdateWindowStop)
 			{
 				// Update window is in the end of the day and continues at the beginning of the next day
-				var firstPartOfWindow = TimeOnly.MaxValue - options.AgentUpdate.UpdateWindowsStart;
+				var firstPartOfWindow = TimeSpan.FromDays(1) - options.AgentUpdate.UpdateWindowsStart.ToTimeSpan();
 				var secondPartOfWindow = options.AgentUpdate.UpdateWindowStop - TimeOnly.Parse("00:00");
 				var totalWindow = firstPartOfWindow + secondPartOfWindow;
 				if (totalWindow < minimumUpdateWindow)

@@ -151,12 +151,12 @@ public class CaltanorServerClient : ICaltanorServerClient
         try
         {
             // Gather probe info
-            HttpResponseMessage liveProbe = await _client.GetAsync("/probe/live", cancellationToken);
-            HttpResponseMessage readyProbe = await _client.GetAsync("/probe/ready", cancellationToken);
-            HttpResponseMessage startupProbe = await _client.GetAsync("/probe/startup", cancellationToken);
+            using HttpResponseMessage liveProbe = await _client.GetAsync("/probe/live", cancellationToken);
+            using HttpResponseMessage readyProbe = await _client.GetAsync("/probe/ready", cancellationToken);
+            using HttpResponseMessage startupProbe = await _client.GetAsync("/probe/startup", cancellationToken);
 
             // Request the caltanor server info
-            HttpResponseMessage response = await _client.GetAsync("/api/info", cancellationToken);
+            using HttpResponseMessage response = await _client.GetAsync("/api/info", cancellationToken);
 
             // A 404 here still counts as success and carries only the probe codes, so the caller
             // reports WEB_CONSOLE_NOT_SUPPORTED rather than NOT_RESPONDING.

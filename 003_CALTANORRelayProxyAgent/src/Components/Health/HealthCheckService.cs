@@ -46,17 +46,18 @@ public sealed class HealthCheckService : IDisposable
       var activeConnectorConfigs =
         ImmutableList.ToImmutableList(agentData.ConnectorConfigs as IEnumerable<ConnectorConfig>);
 
+      HealthCheckState[] pendingChecks;
       lock (lockObj)
       {
-        // Rebuilds the state map under the lock so RemoveStateForConnector cannot change it
-        // mid-update.
+        // Rebuilds and reads the state map under the lock so RemoveStateForConnector cannot change
+        // it mid-update.
         RefreshCheckStates(activeConnectorConfigs);
-      }
 
-      var pendingChecks = checksState
-        .Where(kvp => IsCheckPending(forceRefresh, kvp.Value))
-        .Select(kvp => kvp.Value)
-        .ToArray();
+        pendingChecks = checksState
+          .Where(kvp => IsCheckPending(forceRefresh, kvp.Value))
+          .Select(kvp => kvp.Value)
+          .ToArray();
+      }
 
       // Nothing due means HealthContext is left untouched.
       if (pendingChecks.Length == 0)
@@ -67,7 +68,10 @@ public sealed class HealthCheckService : IDisposable
       // Due checks run concurrently and each writes only its own state, so results land before
       // UpdateHealthContext reads them.
       await RunChecksAsync(pendingChecks, forceRefresh, cancellationToken);
-      UpdateHealthContext();
+      lock (lockObj)
+      {
+        UpdateHealthContext();
+      }
     }
     finally
     {

@@ -92,6 +92,7 @@ public class AgentTelemetryJob : IRelayBackgroundJob<AgentTelemetryJob>, IAsyncD
       return;
     }
 
+    var sentHealthChecks = relayJobContext.State.PreviousHealthChecks;
     var telemetryRequestData = await CollectTelemetryAsync(cancellationToken);
 
     try
@@ -101,6 +102,9 @@ public class AgentTelemetryJob : IRelayBackgroundJob<AgentTelemetryJob>, IAsyncD
     catch (HttpRequestException httpex)
     {
       logger.LogWarning(httpex, "Unable to send telemetry to the relay server, check your network connection or firewall settings");
+      // Kept for the next cycle: the logs and the health checks that did not reach the server.
+      relayJobContext.State.PreviousHealthChecks = sentHealthChecks;
+      return;
     }
 
     relayJobContext.State.AgentLogs.Clear();
@@ -127,8 +131,8 @@ public class AgentTelemetryJob : IRelayBackgroundJob<AgentTelemetryJob>, IAsyncD
     if (healthContext.AgentHealthCheckResults.Count > 0 &&
        !relayJobContext.State.PreviousHealthChecks.SequenceEqual(healthContext.AgentHealthCheckResults))
     {
-      // Save the health checks to job context to avoid sending duplicate health check data if
-      // the telemetry data could not be sent
+      // Save the health checks to job context to avoid sending duplicate health check data; a
+      // failed send restores the previous ones
       relayJobContext.State.PreviousHealthChecks = healthContext.AgentHealthCheckResults;
       telemetryRequestData.AgentHealthChecks = relayJobContext.State.PreviousHealthChecks;
     }

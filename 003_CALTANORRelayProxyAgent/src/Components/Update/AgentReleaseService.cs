@@ -78,7 +78,7 @@ public class AgentReleaseService
 
     try
     {
-      var response = await client.GetStreamAsync(agentVersion.DownloadUrl, cancellationToken);
+      await using var response = await client.GetStreamAsync(agentVersion.DownloadUrl, cancellationToken);
 
       await using var file = File.Create(installerPath);
       await response.CopyToAsync(file, cancellationToken);

@@ -89,6 +89,7 @@ public static class WindowsServiceExtensions
 
     public static void Refresh(this WindowsService ws)
     {
+        ws.ServiceController?.Dispose();
         ws.ServiceController = GetService(ws.Name);
     }
 
@@ -137,13 +138,14 @@ public static class WindowsServiceExtensions
             ws.ServiceController.Stop();
         using var timeoutCts = new CancellationTokenSource(timeout);
         using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutCts.Token);
-        // WaitForStatus blocks with no timeout of its own, so it runs on the thread pool and is
-        // raced against Task.Delay. The token only stops the wait from being scheduled and does
-        // not end a wait already running.
-        var waitForStopTask = Task.Run(() => ws.ServiceController.WaitForStatus(ServiceControllerStatus.Stopped), linkedCts.Token);
+        // WaitForStatus blocks, so it runs on the thread pool with the same timeout and is raced
+        // against Task.Delay. The token only stops the wait from being scheduled and does not end
+        // a wait already running.
+        var waitForStopTask = Task.Run(() => ws.ServiceController.WaitForStatus(ServiceControllerStatus.Stopped, timeout), linkedCts.Token);
         await Task.WhenAny(waitForStopTask, Task.Delay(timeout, linkedCts.Token));
-        // Returns silently when the caller cancels, because the status is checked only when the
-        // timeout itself expired.
+        // A caller's cancellation throws; the status is checked only when the timeout itself
+        // expired.
+        cancellationToken.ThrowIfCancellationRequested();
         if (!timeoutCts.IsCancellationRequested)
             return;
         // The status is read again because the service may have stopped just as the timeout
@@ -167,7 +169,7 @@ public static class WindowsServiceExtensions
         var pid = GetProcessIdByServiceName(ws.ServiceController.ServiceName);
         if (!pid.HasValue)
             throw new WindowsServiceException($"Failed to kill service {ws.Name}, no process found");
-        var process = Process.GetProcessById(pid.Value);
+        using var process = Process.GetProcessById(pid.Value);
         try
         {
             process.Kill();
@@ -185,14 +187,17 @@ public static class WindowsServiceExtensions
         ws.ServiceController!.Refresh();
         if (ws.ServiceController.Status == ServiceControllerStatus.Running)
             return;
-        // Start is not sent to a Paused or ContinuePending service; the method only waits for it
-        // to reach Running.
-        if (ws.ServiceController.Status is not (ServiceControllerStatus.Paused or ServiceControllerStatus.ContinuePending))
+        // A Paused service is continued; Start is not sent to a ContinuePending service, the method
+        // only waits for it to reach Running.
+        if (ws.ServiceController.Status == ServiceControllerStatus.Paused)
+            ws.ServiceController.Continue();
+        else if (ws.ServiceController.Status != ServiceControllerStatus.ContinuePending)
             ws.ServiceController.Start();
         using var timeoutCts = new CancellationTokenSource(timeout);
         using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutCts.Token);
-        var waitForRunningTask = Task.Run(() => ws.ServiceController.WaitForStatus(ServiceControllerStatus.Running), linkedCts.Token);
+        var waitForRunningTask = Task.Run(() => ws.ServiceController.WaitForStatus(ServiceControllerStatus.Running, timeout), linkedCts.Token);
         await Task.WhenAny(waitForRunningTask, Task.Delay(timeout, linkedCts.Token));
+        cancellationToken.ThrowIfCancellationRequested();
         // Unlike stopping, the status is not read again after the timeout, so a start that
         // finishes at the deadline is still reported as a failure.
         if (timeoutCts.IsCancellationRequested)
@@ -253,7 +258,8 @@ public static class WindowsServiceExtensions
         // Backslashes and single quotes are escaped so the service name cannot end the WQL string
         // literal.
         var query = $@"SELECT PROCESSID FROM WIN32_SERVICE WHERE NAME = '{EscapeWqlString(serviceName)}'";
-        ManagementObjectCollection managementObjectCollection = new ManagementObjectSearcher(query).Get();
+        using var searcher = new ManagementObjectSearcher(query);
+        using ManagementObjectCollection managementObjectCollection = searcher.Get();
         if (managementObjectCollection.Count != 1)
             return null;
 
