@@ -198,7 +198,7 @@ public class AgentTests
             (target.ObjectLoaderUri, target.OwinPrivateUri, target.OwinPublicUri, target.WebConsoleUri));
 
         // The loader's wildcard (all interfaces) is reached on localhost, by the Owin endpoints and the console fallback too.
-        var wildcard = (await Parse("[ObjektLoader]\nServer=*\nPort=1\n[OwinServer]\nPortPrivate=2\nPortPublic=3\n[WebConsole]\nPort=4")).Value.ToCaltanorServerTarget();
+        var wildcard = (await Parse("[ObjektLoader]\nServer=*\nPort=1\n[OwinServer]\nPortPrivate=2\nPortPublic=3\n[WebConsole]\nPort=4")).Value!.ToCaltanorServerTarget();
         Assert.Equal(("http://localhost:1", "http://localhost:2", "http://localhost:3", "http://localhost:4"),
             (wildcard.ObjectLoaderUri, wildcard.OwinPrivateUri, wildcard.OwinPublicUri, wildcard.WebConsoleUri));
 
