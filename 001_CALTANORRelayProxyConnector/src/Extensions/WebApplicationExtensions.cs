@@ -17,44 +17,32 @@ public static class WebApplicationExtensions
             proxyPipeline.UseMiddleware<BasePathMiddleware>();
         });
 
-        var configOptions = app.Services.GetService<IOptionsMonitor<ConnectorOptions>>();
-        if (configOptions != null)
-        {
-            // Every change to ConnectorOptions rebuilds the proxy configuration.
-            configOptions.OnChange((c, d) =>
-            {
-                var configUpdater = app.Services.GetRequiredService<YarpConfigUpdater>();
-                // Run in background to not block the options provider
-                _ = Task.Run(async () =>
-                {
-                    try
-                    {
-                        await configUpdater.UpdateConfigAsync();
-                    }
-                    catch(Exception ex)
-                    {
-                        var logger = app.Services.GetRequiredService<ILogger<YarpConfigUpdater>>();
-                        logger.LogError(ex, "Failed to update YARP configuration");
-                    }
-                });
-            });
-        }
-
-
-        // Loads the proxy configuration once at startup without blocking; like the change
-        // handler, an exception here is logged.
         var configUpdater = app.Services.GetRequiredService<YarpConfigUpdater>();
-        _ = Task.Run(async () =>
+
+        // Runs in the background so that neither start-up nor the options provider is blocked;
+        // a failure is logged.
+        void UpdateConfigInBackground() => _ = Task.Run(async () =>
         {
             try
             {
                 await configUpdater.UpdateConfigAsync();
             }
-            catch (Exception ex)
+            catch(Exception ex)
             {
-                app.Services.GetRequiredService<ILogger<YarpConfigUpdater>>().LogError(ex, "Failed to load the initial YARP configuration");
+                var logger = app.Services.GetRequiredService<ILogger<YarpConfigUpdater>>();
+                logger.LogError(ex, "Failed to update YARP configuration");
             }
         });
+
+        var configOptions = app.Services.GetService<IOptionsMonitor<ConnectorOptions>>();
+        if (configOptions != null)
+        {
+            // Every change to ConnectorOptions rebuilds the proxy configuration.
+            configOptions.OnChange((c, d) => UpdateConfigInBackground());
+        }
+
+        // Loads the proxy configuration once at startup.
+        UpdateConfigInBackground();
         return app;
     }
 }
