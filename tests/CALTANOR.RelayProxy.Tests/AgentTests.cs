@@ -138,38 +138,47 @@ public class AgentTests
         Assert.Equal(CaltanorServerStatusDto.NOT_RESPONDING, (await NewServerClient().CollectServerTelemetry(new Uri("http://127.0.0.1:1"), true)).ServerStatus);
     }
 
-    private sealed class ShortTimeoutClients : IHttpClientFactory
+    /// <summary>
+    /// Clients whose requests to the silent server time out after half a second, through an HttpClient of their own,
+    /// while the other requests take as long as a busy machine needs.
+    /// </summary>
+    private sealed class SilentServerTimeoutClients(string silentAddress) : IHttpClientFactory
     {
-        public HttpClient CreateClient(string name) => new() { Timeout = TimeSpan.FromMilliseconds(500) };
+        public HttpClient CreateClient(string name) => new(new SilentServerTimeoutHandler(new Uri(silentAddress)));
+
+        private sealed class SilentServerTimeoutHandler(Uri silentServer) : DelegatingHandler(new SocketsHttpHandler())
+        {
+            private readonly HttpClient shortTimeoutClient = new() { Timeout = TimeSpan.FromMilliseconds(500) };
+
+            protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+                request.RequestUri!.Authority == silentServer.Authority
+                    ? shortTimeoutClient.SendAsync(new HttpRequestMessage(request.Method, request.RequestUri), cancellationToken)
+                    : base.SendAsync(request, cancellationToken);
+        }
     }
 
     [Fact]
     public async Task Agent_health_checks_report_a_relay_that_times_out_or_answers_without_JSON_instead_of_throwing()
     {
-        static Task Silent(HttpContext context) => Task.Delay(Timeout.Infinite, context.RequestAborted);
+        var (silent, silentAddress) = await TestWeb.StartAsync(app => app.Run(context => Task.Delay(Timeout.Infinite, context.RequestAborted)));
         var (relay, relayAddress) = await TestWeb.StartAsync(app =>
-        {
-            app.MapGet("/api/v1/agent/ping", Silent);
-            app.MapGet("/api/v1/agent/version/latest", () => Results.Text("<html>proxy sign-in</html>", "text/html"));
-        });
+            app.MapGet("/api/v1/agent/version/latest", () => Results.Text("<html>proxy sign-in</html>", "text/html")));
         var (updates, updatesAddress) = await TestWeb.StartAsync(app =>
-        {
-            app.MapGet("/api/v1/agent/version/latest", (HttpContext context) => Results.Json(new LatestAgentVersionResponseDto
+            app.MapGet("/api/v1/agent/version/latest", () => Results.Json(new LatestAgentVersionResponseDto
             {
                 LatestAgentVersion = new AgentVersionDto
                 {
-                    Version = new Version(9, 0), GithubTagName = "v9.0", DownloadUrl = new Uri($"http://{context.Request.Host}/setup.exe"),
+                    Version = new Version(9, 0), GithubTagName = "v9.0", DownloadUrl = new Uri(new Uri(silentAddress), "/setup.exe"),
                     Status = AgentVersionStatusDto.AVAILABLE, Type = AgentVersionTypeDto.STABLE, CreatedAt = DateTime.UtcNow
                 }
-            }, SharedJsonSerializerContext.Default.LatestAgentVersionResponseDto));
-            app.MapMethods("/setup.exe", ["HEAD"], Silent);
-        });
-        await using var _ = relay; await using var __ = updates;
+            }, SharedJsonSerializerContext.Default.LatestAgentVersionResponseDto)));
+        await using var _ = silent; await using var __ = relay; await using var ___ = updates;
         static FixedOptionsMonitor<AgentOptions> Relay(string address) => new(new AgentOptions { RelayBaseUrl = address, WebInterfaceShortcut = new() });
+        var clients = new SilentServerTimeoutClients(silentAddress);
 
-        Assert.Equal(HealthCheckStatusDto.CRITICAL, (await new ServerConnectionCheck(new ShortTimeoutClients(), Relay(relayAddress)).CheckHealthAsync(true)).HealthCheckStatus);
-        Assert.Equal(HealthCheckStatusDto.SKIPPED, (await new AgentUpdateCheck(new ShortTimeoutClients(), Relay(relayAddress)).CheckHealthAsync(true)).HealthCheckStatus);
-        Assert.Equal(HealthCheckStatusDto.DEGRADED, (await new AgentUpdateCheck(new ShortTimeoutClients(), Relay(updatesAddress)).CheckHealthAsync(true)).HealthCheckStatus);
+        Assert.Equal(HealthCheckStatusDto.CRITICAL, (await new ServerConnectionCheck(clients, Relay(silentAddress)).CheckHealthAsync(true)).HealthCheckStatus);
+        Assert.Equal(HealthCheckStatusDto.SKIPPED, (await new AgentUpdateCheck(clients, Relay(relayAddress)).CheckHealthAsync(true)).HealthCheckStatus);
+        Assert.Equal(HealthCheckStatusDto.DEGRADED, (await new AgentUpdateCheck(clients, Relay(updatesAddress)).CheckHealthAsync(true)).HealthCheckStatus);
     }
 
     internal const string SampleMetatoolConfig = """
