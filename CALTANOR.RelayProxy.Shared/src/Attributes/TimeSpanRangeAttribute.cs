@@ -11,28 +11,22 @@ namespace CALTANOR.RelayProxy.Shared.Attributes;
 [AttributeUsage(AttributeTargets.Property)]
 public class TimeSpanRangeAttribute(string min, string max) : ValidationAttribute
 {
-    private readonly string _max = max;
-    private readonly string _min = min;
-
     /// <inheritdoc />
     protected override ValidationResult? IsValid(object? value, ValidationContext validationContext)
     {
         // Bounds are parsed with a fixed culture so the "c" strings given to the attribute read
         // the same on every host, regardless of the current culture.
         var cultureInfo = new CultureInfo("de-CH");
-        TimeSpan timeSpan;
         // Anything that is not a TimeSpan, including null, fails validation.
-        if (value is TimeSpan)
-            timeSpan = (TimeSpan)value;
-        else
+        if (value is not TimeSpan timeSpan)
             return new ValidationResult("The value must be a TimeSpan.");
 
         // Bounds are inclusive. A value equal to min or max passes. A malformed bound string
         // throws on parse here instead of producing a validation result.
-        if (timeSpan < TimeSpan.Parse(_min, cultureInfo))
-            return new ValidationResult($"The value must be greater than or equal to {_min}.");
-        if (timeSpan > TimeSpan.Parse(_max, cultureInfo))
-            return new ValidationResult($"The value must be less than or equal to {_max}.");
+        if (timeSpan < TimeSpan.Parse(min, cultureInfo))
+            return new ValidationResult($"The value must be greater than or equal to {min}.");
+        if (timeSpan > TimeSpan.Parse(max, cultureInfo))
+            return new ValidationResult($"The value must be less than or equal to {max}.");
 
         return ValidationResult.Success;
     }

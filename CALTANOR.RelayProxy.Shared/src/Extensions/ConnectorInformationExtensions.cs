@@ -24,14 +24,14 @@ public static class ConnectorInformationExtensions
 		var machineName = Environment.MachineName;
 		var os = Environment.OSVersion;
 		var dotnetVersion = Environment.Version;
-		var isPrive = Environment.IsPrivilegedProcess;
+		var isPrivileged = Environment.IsPrivilegedProcess;
 		var encoded = JsonSerializer.Serialize(listeningTargets, SharedJsonSerializerContext.Default.IReadOnlyDictionaryStringListeningTargetInfo);
 
 		options.SetRequestHeader(ConnectorInformation.CONNECTOR_VERSION_HEADER, version);
 		options.SetRequestHeader(ConnectorInformation.MACHINE_NAME_HEADER, machineName);
 		options.SetRequestHeader(ConnectorInformation.OPERATING_SYSTEM_HEADER, os.ToString());
 		options.SetRequestHeader(ConnectorInformation.DOT_NET_VERSION_HEADER, dotnetVersion.ToString());
-		options.SetRequestHeader(ConnectorInformation.IS_PRIVILEGED_PROCESS_HEADER, isPrive.ToString());
+		options.SetRequestHeader(ConnectorInformation.IS_PRIVILEGED_PROCESS_HEADER, isPrivileged.ToString());
 		// The targets JSON is Base64 encoded so that quotes and non-ASCII names survive as a
 		// single header value.
 		options.SetRequestHeader(ConnectorInformation.LISTENING_TARGETS, Convert.ToBase64String(Encoding.UTF8.GetBytes(encoded)));

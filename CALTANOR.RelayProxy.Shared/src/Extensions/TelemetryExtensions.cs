@@ -11,13 +11,12 @@ public static class TelemetryExtensions
 	public static IDisposable UsingTenantScopeUntypedLogger(this ILogger logger, string tenant)
 	{
 		if (logger == null)
-			throw new ArgumentNullException("logger");
+			throw new ArgumentNullException(nameof(logger));
 		if (tenant == null)
-			throw new ArgumentNullException("tenant");
-		var dictionary = new System.Collections.Generic.Dictionary<string, object>
+			throw new ArgumentNullException(nameof(tenant));
+		return logger.BeginScope(new Dictionary<string, object>
 		{
 			{ "tenant_id", tenant },
-		};
-		return logger.BeginScope(dictionary);
+		});
 	}
 }

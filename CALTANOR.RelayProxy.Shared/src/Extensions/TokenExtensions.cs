@@ -10,7 +10,7 @@ public static class TokenExtensions
 	/// </summary>
 	public static FormUrlEncodedContent ToFormContent(this TokenRequestDto tokenRequest)
 	{
-		return new FormUrlEncodedContent(new System.Collections.Generic.Dictionary<string, string>
+		return new FormUrlEncodedContent(new Dictionary<string, string>
 			{
 				{ "client_secret", tokenRequest.ClientSecret },
 				{ "client_id", tokenRequest.ClientId },

@@ -24,7 +24,7 @@ public class ConnectorInformation
 	public required string OperatingSystem { get; init; }
 	public required string DotNetVersion { get; init; }
 	public required bool IsPrivilegedProcess { get; init; }
-	public required IReadOnlyDictionary<string, ListeningTargetInfo> ListeningTargets { get; init; } = default!;
+	public required IReadOnlyDictionary<string, ListeningTargetInfo> ListeningTargets { get; init; }
 	public string? AgentId { get; init; }
 
 	/// <summary>
@@ -35,7 +35,7 @@ public class ConnectorInformation
 	{
 		// string.Join uses ConnectorVersion as the separator between the other four values, so the
 		// version still affects the result.
-		string? concatenatedString = string.Join(ConnectorVersion, MachineName, OperatingSystem, DotNetVersion, IsPrivilegedProcess);
+		var concatenatedString = string.Join(ConnectorVersion, MachineName, OperatingSystem, DotNetVersion, IsPrivilegedProcess);
 
 		// do not use `string.GetHashCode()` because it is not guaranteed to be consistent across processes
 		// instead, use a stable hash function such as SHA256 and return the first 8 bytes as a long

@@ -10,6 +10,6 @@ public class TenantConnectionDto
 	/// <summary>
 	/// Number of connections per relay instance.
 	/// </summary>
-	public required IReadOnlyDictionary<string, int> ConnectionsPerInstance { get; init; } = default!;
-	public required List<ConnectorInformationDto> Connectors { get; init; } = default!;
+	public required IReadOnlyDictionary<string, int> ConnectionsPerInstance { get; init; }
+	public required List<ConnectorInformationDto> Connectors { get; init; }
 }
