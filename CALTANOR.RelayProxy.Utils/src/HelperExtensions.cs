@@ -7,6 +7,8 @@ namespace CALTANOR.RelayProxy.Utils;
 /// against GetMatchingSecretByHash without case issues.
 /// </summary>
 public static class HelperExtensions {
+    const string SECRET_CHARACTERS = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789!?#@";
+
     public static string ToSha512(this string input) {
         using SHA512 sha = SHA512.Create();
         var bytes = Encoding.UTF8.GetBytes(input);
@@ -24,7 +26,7 @@ public static class HelperExtensions {
             rng.GetBytes(data);
 
         for (var i = 0; i < length; i++)
-            output[i] = "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789!?#@"[data[i] % "ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz0123456789!?#@".Length];
+            output[i] = SECRET_CHARACTERS[data[i] % SECRET_CHARACTERS.Length];
 
         return new string(output);
 

@@ -3,8 +3,6 @@ using System.Diagnostics;
 namespace CALTANOR.RelayProxy.Utils;
 
 public static class UtilsInstrumentation {
-    private static readonly string version;
-
     public const string METRICS = "CALTANOR.RelayProxy.Utils";
     public const string TRACING = "CALTANOR.RelayProxy.Utils";
 
@@ -20,8 +18,7 @@ public static class UtilsInstrumentation {
         if (assemblyVersion == null) {
             throw new InvalidOperationException("Unable to determine assembly version.");
         }
-        version = assemblyVersion;
-        Meter = new(METRICS, version);
-        ActivitySource = new(TRACING, version);
+        Meter = new(METRICS, assemblyVersion);
+        ActivitySource = new(TRACING, assemblyVersion);
     }
 }

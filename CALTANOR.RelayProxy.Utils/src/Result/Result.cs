@@ -29,7 +29,7 @@ public static class Result {
     /// <summary>
     /// The error result is a ResultType&lt;string&gt; returned through the untyped base.
     /// </summary>
-    public static ResultType Error(string title) => Result.Error<string>(title);
+    public static ResultType Error(string title) => Error<string>(title);
 
 
     /// <summary>
@@ -118,7 +118,7 @@ public static class Result {
     /// The exception may be null and is passed through either way. The description is left out of
     /// the message when it is absent.
     /// </summary>
-    public static void LogErrorResult<T>(this Microsoft.Extensions.Logging.ILogger<T> logger, ResultError resultError) {
+    public static void LogErrorResult<T>(this ILogger<T> logger, ResultError resultError) {
         if (resultError.Description != null) {
             logger.LogError(resultError.Exception, "{Title}: {Description}", resultError.Title, resultError.Description);
             return;
