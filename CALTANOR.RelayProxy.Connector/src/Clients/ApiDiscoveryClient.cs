@@ -47,7 +47,7 @@ internal partial class ApiDiscoveryClient : IDiscoveryProvider
     {
         // Discovery is requested without credentials, since it is needed before an authorized
         // client can be configured.
-        var httpClient = httpClientFactory.CreateClient("UnauthorizedTenantedRelayClient");
+        var httpClient = httpClientFactory.CreateClient(Constants.UNAUTHORIZED_TENANTED_RELAY_API_CLIENT_NAME);
 
         var response = await httpClient.GetAsync("api/v1/.well-known/connector-configuration", token);
 

@@ -32,11 +32,11 @@ public partial class BaseAuthClient : IAuthClient
         var discoveryDocument = await _discoveryProvider.GetDiscoveryDocumentAsync(ctx);
         // The endpoint is resolved on every call, so a changed discovery document takes effect on
         // the next token request.
-        BaseAuthClient.Log.RequestingNewToken(_logger, discoveryDocument.AuthorizationEndpointV1);
+        Log.RequestingNewToken(_logger, discoveryDocument.AuthorizationEndpointV1);
         var result = await client.PostAsync(discoveryDocument.AuthorizationEndpointV1, tokenRequest.ToFormContent(), ctx);
         if (!result.IsSuccessStatusCode)
         {
-            BaseAuthClient.Log.FailedToGetToken(_logger, discoveryDocument.AuthorizationEndpointV1, (int)result.StatusCode);
+            Log.FailedToGetToken(_logger, discoveryDocument.AuthorizationEndpointV1, (int)result.StatusCode);
             throw new RelayApiException($"Failed to get token from token endpoint. Response status code was {result.StatusCode}");
         }
         // A null deserialization result is treated as a failure, so callers can rely on a non-null
@@ -45,7 +45,7 @@ public partial class BaseAuthClient : IAuthClient
 
         // Only the first five characters are logged; this throws if the access token is shorter
         // than five characters.
-        BaseAuthClient.Log.GotNewToken(_logger, tokenResponse.AccessToken.Substring(0, 5));
+        Log.GotNewToken(_logger, tokenResponse.AccessToken.Substring(0, 5));
         return tokenResponse;
     }
 

@@ -1,4 +1,5 @@
 using CALTANOR.RelayProxy.Connector.Interfaces;
+using CALTANOR.RelayProxy.Shared;
 using CALTANOR.RelayProxy.Shared.DTO.Authentication;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.Extensions.Logging;
@@ -41,8 +42,8 @@ internal class ClientCredentialsTokenClient : IAccessTokenProvider
         {
             ClientSecret = creds.ClientSecret,
             ClientId = creds.ClientId,
-            GrantType = "client_credentials",
-            Scope = "connector",
+            GrantType = RelayAuthGrantTypes.CLIENT_CREDENTIALS,
+            Scope = RelayApiScopes.CONNECTOR_ENDPOINTS,
             IncludeRefreshToken = false
         };
 

@@ -1,5 +1,6 @@
 using CALTANOR.RelayProxy.Connector.Extensions;
 using CALTANOR.RelayProxy.Connector.Interfaces;
+using CALTANOR.RelayProxy.Shared;
 using CALTANOR.RelayProxy.Shared.DTO.Authentication;
 using Microsoft.Extensions.Logging;
 
@@ -79,8 +80,8 @@ internal class RefreshTokenClient : IAccessTokenProvider, IDisposable
             {
                 RefreshToken = existingCred.RefreshToken,
                 ClientId = existingCred.ClientId,
-                GrantType = "refresh_token",
-                Scope = "connector",
+                GrantType = RelayAuthGrantTypes.REFRESH_TOKEN,
+                Scope = RelayApiScopes.CONNECTOR_ENDPOINTS,
                 IncludeRefreshToken = true
             };
             // CancellationToken.None is used so the request and save are not interrupted halfway,

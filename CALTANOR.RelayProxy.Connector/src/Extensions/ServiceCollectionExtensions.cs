@@ -85,13 +85,13 @@ public static class ServiceCollectionExtensions
         // ValidateOnStart makes invalid configuration fail at host startup rather than on first
         // use.
         services.AddOptions<ConnectorOptions>()
-            .BindConfiguration("Connector")
+            .BindConfiguration(ConnectorOptions.SECTION_NAME)
             .ValidateOnStart();
         services.AddSingleton<IValidateOptions<ConnectorAuthOptions>, ValidateConnectorAuthOptions>();
         // This binds the same "Connector" section as ConnectorOptions, so auth settings sit
         // alongside the others.
         services.AddOptions<ConnectorAuthOptions>()
-            .BindConfiguration("Connector")
+            .BindConfiguration(ConnectorOptions.SECTION_NAME)
             .ValidateOnStart();
 
         services.TryAddSingleton<IClientCredentialsSource, OptionsClientCredSource>();
@@ -108,7 +108,7 @@ public static class ServiceCollectionExtensions
         services.TryAddSingleton<AuthRelayApiClientFactory>();
 
         // Requests sent through this named client pass through ClientSecretMessageHandler.
-        services.AddHttpClient("RelayApiClientCredentialsAuthorizedClient")
+        services.AddHttpClient(Constants.AUTHORIZED_RELAY_API_CLIENT_NAME)
             .AddHttpMessageHandler<ClientSecretMessageHandler>();
         
         return services;
@@ -118,7 +118,7 @@ public static class ServiceCollectionExtensions
     {
         // Keyed TryAdd means whichever auth method registers "RelayAuthProvider" first wins. The
         // refresh token method uses the same key.
-        services.TryAddKeyedSingleton<IAccessTokenProvider, ClientCredentialsTokenClient>("RelayAuthProvider");
+        services.TryAddKeyedSingleton<IAccessTokenProvider, ClientCredentialsTokenClient>(Constants.RELAY_AUTH_PROVIDER_KEY);
         services.TryAddSingleton<IAuthClient, BaseAuthClient>();
         // This duplicates the options registration and is a no-op if the source is already
         // registered.
@@ -137,7 +137,7 @@ public static class ServiceCollectionExtensions
             .AddRelayBackgroundJob<RefreshTokenService>();
 
         // IAccessTokenProvider clients
-        services.TryAddKeyedSingleton<IAccessTokenProvider>("RelayAuthProvider", (provider, _) =>
+        services.TryAddKeyedSingleton<IAccessTokenProvider>(Constants.RELAY_AUTH_PROVIDER_KEY, (provider, _) =>
             provider.GetRequiredService<RefreshTokenClient>());
         
         // shared library components for refresh token auth
@@ -154,7 +154,7 @@ public static class ServiceCollectionExtensions
         services.TryAddSingleton<IDiscoveryProvider, ApiDiscoveryClient>();
         services.TryAddSingleton<IRelayBaseUriResolver, LocalConfigBaseUriResolver>();
 
-        services.AddHttpClient("UnauthorizedTenantedRelayClient", (sp, client) =>
+        services.AddHttpClient(Constants.UNAUTHORIZED_TENANTED_RELAY_API_CLIENT_NAME, (sp, client) =>
         {
             var resolver = sp.GetRequiredService<IRelayBaseUriResolver>();
             // The resolver runs synchronously each time a client is created, and it blocks the

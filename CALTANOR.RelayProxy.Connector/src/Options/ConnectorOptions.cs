@@ -21,14 +21,14 @@ public class ConnectorOptions
     /// Computed on first read and cached. Later changes to ServerUrl or CaltanorTenantId on this
     /// instance are not reflected.
     /// </summary>
-    private Uri? _BaseServerUri;
+    private Uri? _baseServerUri;
     public Uri BaseServerUri
     {
         get
         {
-            if (this._BaseServerUri != null)
+            if (this._baseServerUri != null)
             {
-                return this._BaseServerUri;
+                return this._baseServerUri;
             }
 
             // The trailing slash keeps the last path segment when the tenant is appended. With
@@ -36,9 +36,9 @@ public class ConnectorOptions
             var serverUrl = this.ServerUrl.EndsWith('/')
                 ? new Uri(this.ServerUrl)
                 : new Uri($"{this.ServerUrl}/");
-            this._BaseServerUri = new Uri(serverUrl, $"{this.CaltanorTenantId}/");
+            this._baseServerUri = new Uri(serverUrl, $"{this.CaltanorTenantId}/");
 
-            return this._BaseServerUri;
+            return this._baseServerUri;
         }
     }
 

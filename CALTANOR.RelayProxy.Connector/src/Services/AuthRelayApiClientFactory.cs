@@ -23,7 +23,7 @@ internal class AuthRelayApiClientFactory
     /// </summary>
     public async Task<HttpClient> CreateClient()
     {
-        var httpClient = this.httpClientFactory.CreateClient("RelayApiClientCredentialsAuthorizedClient");
+        var httpClient = this.httpClientFactory.CreateClient(Constants.AUTHORIZED_RELAY_API_CLIENT_NAME);
 
         var discoveryDocument = await this.discoveryProvider.GetDiscoveryDocumentAsync();
         httpClient.BaseAddress = discoveryDocument.AuthorizationEndpointV1;

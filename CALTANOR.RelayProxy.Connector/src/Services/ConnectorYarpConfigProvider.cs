@@ -1,5 +1,6 @@
 using System.Reflection;
 using CALTANOR.RelayProxy.Connector.Interfaces;
+using CALTANOR.RelayProxy.Shared;
 using CALTANOR.RelayProxy.Shared.Interfaces;
 using Microsoft.Extensions.Primitives;
 using Microsoft.Extensions.Logging;
@@ -44,7 +45,7 @@ internal partial class ConnectorYarpConfigProvider : IYarpConfigProvider
             {
                 new Dictionary<string, string>
                 {
-                    {"RequestHeader","X-RelayProxy-Connector-Version"},
+                    {"RequestHeader", RelayHeaders.RELAY_PROXY_CONNECTOR_VERSION_HEADER},
                     {"Set", ConnectorVersion}
                 }
             };

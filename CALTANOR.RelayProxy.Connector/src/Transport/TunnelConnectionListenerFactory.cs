@@ -19,14 +19,14 @@ internal partial class TunnelConnectionListenerFactory : IConnectionListenerFact
     private readonly IDiscoveryProvider discoveryProvider;
     private readonly ConnectorStatusContext statusContext;
 
-    public TunnelConnectionListenerFactory(ILocalConnectorConfigProvider localConnectorConfigProvider, [FromKeyedServices("RelayAuthProvider")] IAccessTokenProvider tokenProvider,
-        ILogger<TunnelConnectionListenerFactory> logger, IRemoteConnectorConfigProvider configProvider,
+    public TunnelConnectionListenerFactory(ILocalConnectorConfigProvider localConnectorConfigProvider, [FromKeyedServices(Constants.RELAY_AUTH_PROVIDER_KEY)] IAccessTokenProvider tokenProvider,
+        ILogger<TunnelConnectionListenerFactory> logger, IRemoteConnectorConfigProvider remoteConnectorConfigProvider,
         IServiceProvider serviceProvider, ITunnelConnectionRepository connectionRepository, 
         IDiscoveryProvider discoveryProvider, ConnectorStatusContext statusContext)
     {
         this.configProvider = localConnectorConfigProvider;
         this.tokenProvider = tokenProvider;
-        this.remoteConnectorConfigProvider = configProvider;
+        this.remoteConnectorConfigProvider = remoteConnectorConfigProvider;
         this.serviceProvider = serviceProvider;
         this.connectionRepository = connectionRepository;
         this.discoveryProvider = discoveryProvider;
