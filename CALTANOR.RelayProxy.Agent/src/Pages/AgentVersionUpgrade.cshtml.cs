@@ -39,31 +39,31 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 
 		public async Task<IActionResult> OnGetAsync(CancellationToken cancellationToken)
 		{
-			var ad = await _agentDataRepository.GetDataAsync(cancellationToken);
+			var agentData = await _agentDataRepository.GetDataAsync(cancellationToken);
 			// Without authentication the release service is never called and the page shows no
 			// target version.
-			IsAuthenticated = ad.IsAgentAuthenticated(_timeProvider);
+			IsAuthenticated = agentData.IsAgentAuthenticated(_timeProvider);
 			if (!IsAuthenticated)
 				return Page();
 
-			var lavr = await _releaseService.GetLatestAgentVersionAsync(cancellationToken);
-			if (!lavr.UpdateRequired)
+			var updateResponse = await _releaseService.GetLatestAgentVersionAsync(cancellationToken);
+			if (!updateResponse.UpdateRequired)
 			{
 				return Page();
 			}
 
-			if (lavr.TargetVersion == null)
+			if (updateResponse.TargetVersion == null)
 			{
 				return RedirectToPage("/Error", "Errors", new { errors = "Invalid Update Version response from server" });
 			}
 
 			// Only an AVAILABLE target is offered; other statuses show the page with no upgrade.
-			if (lavr.TargetVersion.Status != Shared.DTO.Agent.Update.AgentVersionStatusDto.AVAILABLE)
+			if (updateResponse.TargetVersion.Status != Shared.DTO.Agent.Update.AgentVersionStatusDto.AVAILABLE)
 			{
 				return Page();
 			}
 
-			TargetVersion = lavr.TargetVersion.Version;
+			TargetVersion = updateResponse.TargetVersion.Version;
 			return Page();
 		}
 
@@ -73,13 +73,13 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 		/// </summary>
 		public async Task<IActionResult> OnPostPerformUpgradeAsync(CancellationToken cancellationToken)
 		{
-			var lavr = await _releaseService.GetLatestAgentVersionAsync(cancellationToken);
-			if (!lavr.UpdateRequired)
+			var updateResponse = await _releaseService.GetLatestAgentVersionAsync(cancellationToken);
+			if (!updateResponse.UpdateRequired)
 			{
 				return RedirectToPage("./Index");
 			}
 
-			if (lavr.TargetVersion == null)
+			if (updateResponse.TargetVersion == null)
 			{
 				return RedirectToPage("./Index");
 			}
@@ -90,7 +90,7 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 			try
 			{
 				result = await _supervisorClient.InstallAgentVersionAsync(
-					await _releaseService.GetAgentInstallerAsync(lavr.TargetVersion, cancellationToken),
+					await _releaseService.GetAgentInstallerAsync(updateResponse.TargetVersion, cancellationToken),
 					cancellationToken: cancellationToken);
 			}
 			catch (Grpc.Core.RpcException ex)

@@ -124,14 +124,14 @@ namespace CALTANOR.RelayProxy.Agent.Pages
 			var currentConfig = await _connectorController.GetConnectorConfigAsync(tenantId);
 			// The stored config is copied before the change rather than edited in place; a null
 			// config becomes a not-found redirect.
-			var differentConfig = currentConfig?.Copy();
-			if (differentConfig == null)
+			var newConfig = currentConfig?.Copy();
+			if (newConfig == null)
 			{
 				return ConnectorNotFound(tenantId);
 			}
 
-			differentConfig.CaltanorServerTarget = caltanorServer;
-			await _connectorController.UpdateConnectorAsync(differentConfig);
+			newConfig.CaltanorServerTarget = caltanorServer;
+			await _connectorController.UpdateConnectorAsync(newConfig);
 
 			// Clears the connector's old health state before refreshing, so results for the old
 			// server do not carry over.

@@ -189,12 +189,12 @@ public class SupervisorRpcServer : SupervisorIpcService.SupervisorIpcServiceBase
         {
             await using var heldInstallerFile = installerFile;
             await Task.Delay(1000);
-            var chainProc = new Process();
-            chainProc.StartInfo.FileName = installer.InstallerPath;
-            chainProc.StartInfo.Arguments = "/S";
-            chainProc.StartInfo.UseShellExecute = true;
-            chainProc.StartInfo.CreateNoWindow = true;
-            chainProc.Start();
+            var installerProcess = new Process();
+            installerProcess.StartInfo.FileName = installer.InstallerPath;
+            installerProcess.StartInfo.Arguments = "/S";
+            installerProcess.StartInfo.UseShellExecute = true;
+            installerProcess.StartInfo.CreateNoWindow = true;
+            installerProcess.Start();
         });
 
         return Task.FromResult(new SupervisorOperationResult

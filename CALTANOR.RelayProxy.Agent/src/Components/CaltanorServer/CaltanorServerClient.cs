@@ -47,13 +47,13 @@ public class CaltanorServerClient : ICaltanorServerClient
     {
         if (overrideCache)
         {
-            CaltanorServerTelemetryDto getServerTelemetry = await CollectServerTelemetryInnerAsync(webConsole, cancellationToken);
+            CaltanorServerTelemetryDto collectedTelemetry = await CollectServerTelemetryInnerAsync(webConsole, cancellationToken);
 
             // The duration is read on every call, so a changed option applies to entries written
             // from then on.
-            _memoryCache.Set(GetCacheKey(webConsole), getServerTelemetry, _agentOptionsMonitor.CurrentValue.CaltanorServerTelemetryCacheDuration);
+            _memoryCache.Set(GetCacheKey(webConsole), collectedTelemetry, _agentOptionsMonitor.CurrentValue.CaltanorServerTelemetryCacheDuration);
 
-            return getServerTelemetry;
+            return collectedTelemetry;
         }
 
         // Failures become status values rather than exceptions, so a NOT_RESPONDING result is also

@@ -83,9 +83,9 @@ public static class MetatoolConfigParser
             case "ObjektLoader":
             {
                 if (string.Equals(key, "Port", StringComparison.OrdinalIgnoreCase) &&
-                    int.TryParse(value, out int objLPort))
+                    int.TryParse(value, out int objectLoaderPort))
                 {
-                    config.ObjectLoaderEndpoint.Port = objLPort;
+                    config.ObjectLoaderEndpoint.Port = objectLoaderPort;
                 }
 
                 // The Owin endpoints have no host or HTTPS keys of their own and follow the object
@@ -129,9 +129,9 @@ public static class MetatoolConfigParser
             case "WebConsole":
             {
                 if (string.Equals(key, "Port", StringComparison.OrdinalIgnoreCase) &&
-                    int.TryParse(value, out int webConPort))
+                    int.TryParse(value, out int webConsolePort))
                 {
-                    config.WebConsoleEndpoint.Port = webConPort;
+                    config.WebConsoleEndpoint.Port = webConsolePort;
                 }
 
                 if (string.Equals(key, "Server", StringComparison.OrdinalIgnoreCase))

@@ -9,7 +9,7 @@ namespace CALTANOR.RelayProxy.Agent.Components.MultitenantConnector;
 
 public class ConnectorController(
     IDataRepository<AgentData> dataRepository,
-    AgentAuthClientFactory instClientFactory,
+    AgentAuthClientFactory agentClientFactory,
     OneTimeTokenClient oneTimeTokenClient,
     TimeProvider timeProvider,
     IConnectorHostRepository<ConnectorConfig, ConnectorHost> hostRepository
@@ -125,7 +125,7 @@ public class ConnectorController(
         // Whether the agent already holds valid credentials decides if the exchange also returns
         // agent credentials.
         var isAgentAuthenticated = await config.IsAgentTokenValidAsync(
-            instClientFactory,
+            agentClientFactory,
             timeProvider,
             cancellationToken
         );

@@ -47,27 +47,26 @@ public static class AgentDataExtensions
     }
     
     /// <summary>
-    /// Both bounds are inclusive and taken on today's local date; the time is local despite the
-    /// variable name.
+    /// Both bounds are inclusive and taken on today's local date.
     /// </summary>
     public static bool IsMaintenanceWindow(this AgentSettings agentSettings, TimeProvider timeProvider)
     {
-        var nowUtc = timeProvider.GetLocalNow();
+        var nowLocal = timeProvider.GetLocalNow();
         
-        var startLocal = nowUtc.Date + agentSettings.AgentUpdate.UpdateWindowsStart.ToTimeSpan();
-        var stopLocal = nowUtc.Date + agentSettings.AgentUpdate.UpdateWindowStop.ToTimeSpan();
+        var startLocal = nowLocal.Date + agentSettings.AgentUpdate.UpdateWindowsStart.ToTimeSpan();
+        var stopLocal = nowLocal.Date + agentSettings.AgentUpdate.UpdateWindowStop.ToTimeSpan();
         // Start later than stop means the window crosses midnight, e.g. 23:00 to 02:00 matches
         // 23:30 and 01:00.
         if (agentSettings.AgentUpdate.UpdateWindowsStart > agentSettings.AgentUpdate.UpdateWindowStop)
         {
-            if (nowUtc.DateTime >= startLocal || nowUtc.DateTime <= stopLocal)
+            if (nowLocal.DateTime >= startLocal || nowLocal.DateTime <= stopLocal)
             {
                 return true;
             }
         }
 
         // For a wrapping window this test cannot succeed, since start is after stop.
-        if (nowUtc.DateTime >= startLocal && nowUtc.DateTime <= stopLocal)
+        if (nowLocal.DateTime >= startLocal && nowLocal.DateTime <= stopLocal)
         {
             return true;
         }

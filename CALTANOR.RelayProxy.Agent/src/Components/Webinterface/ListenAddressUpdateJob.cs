@@ -4,7 +4,7 @@ using Microsoft.AspNetCore.Hosting.Server;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.Extensions.Options;
-using MessageSupervisorService = CALTANOR.RelayProxy.ConnectionExchange.Proto.SupervisorIpcService.SupervisorIpcServiceClient;
+using static CALTANOR.RelayProxy.ConnectionExchange.Proto.SupervisorIpcService;
 
 namespace CALTANOR.RelayProxy.Agent.Components.Webinterface;
 
@@ -17,10 +17,10 @@ public class ListenAddressUpdateJob : BackgroundService
     private readonly IOptionsMonitor<AgentOptions> optionsMonitor;
     private readonly IServer server;
     private readonly ILogger<ListenAddressUpdateJob> logger;
-    private readonly MessageSupervisorService supervisorClient;
+    private readonly SupervisorIpcServiceClient supervisorClient;
 
     private const int MAX_RETRIES = 30;
-    public ListenAddressUpdateJob(IOptionsMonitor<AgentOptions> optionsMonitor, IServer server, ILogger<ListenAddressUpdateJob> logger, MessageSupervisorService supervisorClient)
+    public ListenAddressUpdateJob(IOptionsMonitor<AgentOptions> optionsMonitor, IServer server, ILogger<ListenAddressUpdateJob> logger, SupervisorIpcServiceClient supervisorClient)
     {
         this.optionsMonitor = optionsMonitor;
         this.server = server;

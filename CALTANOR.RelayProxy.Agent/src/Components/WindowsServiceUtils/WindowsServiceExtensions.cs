@@ -48,7 +48,7 @@ public static class WindowsServiceExtensions
 
     //See: https://msdn.microsoft.com/en-us/library/windows/desktop/ms682028
     [DllImport("advapi32.dll", EntryPoint = "CloseServiceHandle", SetLastError = true)]
-    private static extern bool CloseServiceHandle(nint hScOybject);
+    private static extern bool CloseServiceHandle(nint hSCObject);
 
     /// <summary>
     /// Passed to ChangeServiceConfig for the type, start and error-control fields so that only the
