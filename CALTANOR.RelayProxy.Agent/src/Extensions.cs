@@ -63,7 +63,7 @@ public static class Extensions
         // ValidateOnStart makes a bad "Agent" section stop host startup instead of failing on
         // first use.
         services.AddOptions<AgentOptions>()
-            .BindConfiguration("Agent")
+            .BindConfiguration(AgentOptions.SECTION_NAME)
             .ValidateOnStart();
 
         return services;

@@ -36,7 +36,7 @@ namespace CALTANOR.RelayProxy.Agent.Components.MultitenantConnector
         /// Starts at Information; CreateWebApplication then applies the configured level before the
         /// logger is built, and SetLogLevel can change it at runtime without rebuilding the host.
         /// </summary>
-        private readonly Serilog.Core.LoggingLevelSwitch logLevelSwitch = new Serilog.Core.LoggingLevelSwitch(Serilog.Events.LogEventLevel.Information);
+        private readonly LoggingLevelSwitch logLevelSwitch = new LoggingLevelSwitch(LogEventLevel.Information);
 
         private Task? connectorRunTask;
 
@@ -75,7 +75,7 @@ namespace CALTANOR.RelayProxy.Agent.Components.MultitenantConnector
             // environment variables; its settings come only from ConnectorOptionsProvider.
             builder.Configuration.Sources.Clear();
 
-            var tunnelAddress = new Uri("http://" + connectorConfig.TenantId + ".relay.app");
+            var tunnelAddress = new Uri("http://" + connectorConfig.TenantId + SharedConstants.RELAY_TARGET_TENANT_DOMAIN_POSTFIX);
 
             builder.Services.ConfigureHttpJsonOptions(options =>
             {

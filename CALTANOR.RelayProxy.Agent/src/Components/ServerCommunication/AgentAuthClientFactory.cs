@@ -6,6 +6,7 @@ using CALTANOR.RelayProxy.Connector.Exceptions;
 using CALTANOR.RelayProxy.Connector.Extensions;
 using CALTANOR.RelayProxy.Connector.Interfaces;
 using CALTANOR.RelayProxy.Connector.Models;
+using CALTANOR.RelayProxy.Shared;
 using CALTANOR.RelayProxy.Shared.DTO;
 using CALTANOR.RelayProxy.Shared.DTO.Agent.Telemetry;
 using CALTANOR.RelayProxy.Shared.DTO.Authentication;
@@ -140,8 +141,8 @@ public class AgentAuthClientFactory
         {
             RefreshToken = credentials.RefreshToken,
             ClientId = credentials.ClientId,
-            GrantType = "refresh_token",
-            Scope = "agent",
+            GrantType = RelayAuthGrantTypes.REFRESH_TOKEN,
+            Scope = RelayApiScopes.AGENT_ENDPOINTS,
             IncludeRefreshToken = true
         };
 

@@ -20,7 +20,7 @@ public class OneTimeTokenClient
 	{
 		// Uses the named client without a bearer token because setup happens before the agent has
 		// credentials.
-		var client = httpClientFactory.CreateClient("UnauthorizedRelayClient");
+		var client = httpClientFactory.CreateClient(Constants.RELAY_UNAUTHORIZED_CLIENT_NAME);
 		var response = await client.PostAsJsonAsync($"/api/v1/ott/exchange?includeAgentToken={includeAgentToken}", ottReq, cancellationToken);
 		
 		// Any non-success status throws HttpRequestException before the body is read.
@@ -36,7 +36,7 @@ public class OneTimeTokenClient
 	
 	public async Task<OttValidationInfoResponseDto> GetOneTimeTokenInfo(OttAuthRequestDto ottReq, CancellationToken cancellationToken = default)
 	{
-		var client = httpClientFactory.CreateClient("UnauthorizedRelayClient");
+		var client = httpClientFactory.CreateClient(Constants.RELAY_UNAUTHORIZED_CLIENT_NAME);
 		var response = await client.PostAsJsonAsync("/api/v1/ott/info", ottReq, cancellationToken);
 		
 		response.EnsureSuccessStatusCode();

@@ -19,7 +19,7 @@ public static class ServiceCollectionExtensions
 		services.AddSingleton<IRelayBaseUriResolver, AgentConfigBaseUriResolver>();
 		services.AddRelayDiscoveryService();
 		// Anonymous client used for session start
-		services.AddHttpClient("UnauthorizedRelayClient", (sp, client) =>
+		services.AddHttpClient(Constants.RELAY_UNAUTHORIZED_CLIENT_NAME, (sp, client) =>
 		{
 			var optionsMonitor = sp.GetRequiredService<IOptionsMonitor<AgentOptions>>();
 			// Base address is read once per client creation, so relative paths in
