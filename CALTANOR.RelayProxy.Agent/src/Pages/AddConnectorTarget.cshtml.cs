@@ -88,7 +88,7 @@ public class AddConnectorTarget : PageModel
             Type = targetModel.Type
         };
 
-        newConfig.Targets.Add((target));
+        newConfig.Targets.Add(target);
 
         await connectorController.UpdateConnectorAsync(newConfig, cancellationToken);
 

@@ -56,7 +56,7 @@ public class EditAgentSettings : PageModel
 
         IsVisible = true;
 
-        CurrentSettings = AgentSettingsMapper.ToPageModel(agentData.AgentSettings);
+        CurrentSettings = agentData.AgentSettings.ToPageModel();
 
         // Mask a stored proxy password so it is not rendered. An empty password stays empty, so on
         // save nothing is substituted.
@@ -200,7 +200,7 @@ public class EditAgentSettings : PageModel
             settingsModel.OutboundProxy.Password = agentData.AgentSettings.OutboundProxy?.Password;
         }
 
-        var agentSettings = AgentSettingsMapper.FromPageModel(settingsModel);
+        var agentSettings = settingsModel.FromPageModel();
 
         //validate settings
         var validator = new AgentSettingsValidator();
@@ -214,7 +214,7 @@ public class EditAgentSettings : PageModel
             });
         }
 
-        (var restartRequired,var settingChanged) = AgentSettingsMapper.UpdateFrom(agentData.AgentSettings, agentSettings);
+        (var restartRequired,var settingChanged) = agentData.AgentSettings.UpdateFrom(agentSettings);
 
         // Skipping the save when nothing changed avoids rewriting the data store on every submit.
         if(settingChanged)

@@ -30,8 +30,7 @@ public class EditRelayConnectorModel : PageModel
         // A missing tenantId renders the page with no config instead of an error.
         if(!string.IsNullOrEmpty(tenantId))
         {
-           var cfg=  await _connectorController.GetConnectorConfigAsync(tenantId);
-            CurrentConfig = cfg;
+            CurrentConfig = await _connectorController.GetConnectorConfigAsync(tenantId);
             if (CurrentConfig == null)
             {
                 return ConnectorNotFound(tenantId);

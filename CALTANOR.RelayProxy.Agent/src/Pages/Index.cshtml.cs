@@ -103,8 +103,7 @@ namespace CALTANOR.RelayProxy.Agent.Pages
         private async Task<IActionResult> ReloadConnectorListAsync()
         {
             ConnectorHealthChecks = _healthContext.ConnectorHealthCheckResults;
-            var connectors = await _connectorController.GetAllConnectorsAsync();
-            Connectors = connectors;
+            Connectors = await _connectorController.GetAllConnectorsAsync();
             return Page();
         }
     }

@@ -92,7 +92,7 @@ public class CaltanorServerClient : ICaltanorServerClient
 
         if (serverInfoResult.IsError)
         {
-            Result.LogErrorResult(_logger, serverInfoResult.Error);
+            _logger.LogErrorResult(serverInfoResult.Error);
             telemetry.ServerStatus = CaltanorServerStatusDto.NOT_RESPONDING;
             return telemetry;
         }
@@ -175,9 +175,8 @@ public class CaltanorServerClient : ICaltanorServerClient
             // Any other non-success code becomes an error result, and the probe codes are dropped.
             if (!response.IsSuccessStatusCode)
             {
-                return Result.WithErrorDescription(
-                    Result.Error<CaltanorServerMetadata>("WebConsole Unavailable"),
-                    $"WebConsole Info responded with error status code: {response.StatusCode}");
+                return Result.Error<CaltanorServerMetadata>("WebConsole Unavailable")
+                    .WithErrorDescription($"WebConsole Info responded with error status code: {response.StatusCode}");
             }
 
             // Parse content
@@ -213,11 +212,9 @@ public class CaltanorServerClient : ICaltanorServerClient
             // propagate to the caller.
             _logger.LogError(exception, "Error while sending request to CALTANOR Server Web Console");
 
-            return Result.WithException(
-                Result.WithErrorDescription(
-                    Result.Error<CaltanorServerMetadata>("WebConsole Unavailable"),
-                    "Error while sending request to the CALTANOR Server WebConsole"),
-                exception);
+            return Result.Error<CaltanorServerMetadata>("WebConsole Unavailable")
+                .WithErrorDescription("Error while sending request to the CALTANOR Server WebConsole")
+                .WithException(exception);
         }
     }
 
@@ -238,16 +235,14 @@ public class CaltanorServerClient : ICaltanorServerClient
             // Reached when the body is the JSON literal null.
             if (responseDto == null)
             {
-                return Result.WithErrorDescription(
-                    Result.Error<CaltanorServerInfo>("WebConsole Parse Error"),
-                    "WebConsole Info page response was not successful");
+                return Result.Error<CaltanorServerInfo>("WebConsole Parse Error")
+                    .WithErrorDescription("WebConsole Info page response was not successful");
             }
 
             if (!responseDto.SoftwareVersion.StartsWith(VERSION_STRING_PREFIX))
             {
-                return Result.WithErrorDescription(
-                    Result.Error<CaltanorServerInfo>("WebConsole Parse Error"),
-                    "Server Software Version is not in the expected format");
+                return Result.Error<CaltanorServerInfo>("WebConsole Parse Error")
+                    .WithErrorDescription("Server Software Version is not in the expected format");
             }
 
             // For "MetaTool Version 10.2.1", ServerVersion becomes "10.2.1".
@@ -261,11 +256,9 @@ public class CaltanorServerClient : ICaltanorServerClient
         }
         catch (JsonException jsonException)
         {
-            return Result.WithException(
-                Result.WithErrorDescription(
-                    Result.Error<CaltanorServerInfo>("WebConsole Parse Error"),
-                    "WebConsole Info page response was not successful"),
-                jsonException);
+            return Result.Error<CaltanorServerInfo>("WebConsole Parse Error")
+                .WithErrorDescription("WebConsole Info page response was not successful")
+                .WithException(jsonException);
         }
     }
 

@@ -68,8 +68,7 @@ public static class MetatoolConfigParser
             config.WebConsoleEndpoint.Hostname = config.ObjectLoaderEndpoint.Hostname;
         }
 
-        ResultType<MetatoolPortConfig> validation = ValidateConfig(config);
-        return validation;
+        return ValidateConfig(config);
     }
 
     /// <summary>
@@ -201,8 +200,7 @@ public static class MetatoolConfigParser
 
         if (hasMissingKeys)
         {
-            return Result.WithErrorDescription(
-                Result.Error<MetatoolPortConfig>("Keys missing"),
+            return Result.Error<MetatoolPortConfig>("Keys missing").WithErrorDescription(
                 $"The following keys are missing in the metatool.ini file: {string.Join(", ", missingKeys)}");
         }
 

@@ -43,8 +43,7 @@ public sealed class HealthCheckService : IDisposable
     {
       var agentData = await _agentData.GetDataAsync(cancellationToken);
 
-      var activeConnectorConfigs =
-        ImmutableList.ToImmutableList(agentData.ConnectorConfigs as IEnumerable<ConnectorConfig>);
+      var activeConnectorConfigs = agentData.ConnectorConfigs.ToImmutableList();
 
       HealthCheckState[] pendingChecks;
       lock (lockObj)

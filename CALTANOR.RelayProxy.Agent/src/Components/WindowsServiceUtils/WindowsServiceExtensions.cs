@@ -55,8 +55,8 @@ public static class WindowsServiceExtensions
     /// arguments given explicitly are changed.
     /// </summary>
     private const int SERVICE_NO_CHANGE            = -1;
-    private const int SC_MANAGER_ALL_ACCESS        = (int)0xF003F;
-    private const int SERVICE_ALL_ACCESS           = (int)0xF01FF;
+    private const int SC_MANAGER_ALL_ACCESS        = 0xF003F;
+    private const int SERVICE_ALL_ACCESS           = 0xF01FF;
     private const int SERVICE_WIN32_OWN_PROCESS    = 0x00000010;
     private const int SERVICE_AUTO_START           = 0x00000002;
     private const int SERVICE_ERROR_NORMAL         = 0x00000001;

@@ -32,12 +32,12 @@ public class CaltanorServerHealthCheck : IConnectorHealthCheck
       // Error.
       if (!config.Enabled)
       {
-        return new ValueTuple<HealthCheckStatusDto, string>(HealthCheckStatusDto.SKIPPED, "This check has been skipped because the connector is not running");
+        return (HealthCheckStatusDto.SKIPPED, "This check has been skipped because the connector is not running");
       }
 
       if (config.CaltanorServerTarget == null)
       {
-        return new ValueTuple<HealthCheckStatusDto, string>(HealthCheckStatusDto.SKIPPED, "No CALTANOR Server configured, skipping check.");
+        return (HealthCheckStatusDto.SKIPPED, "No CALTANOR Server configured, skipping check.");
       }
 
       // The scope and the client resolved from it are disposed when the method returns.
@@ -52,22 +52,22 @@ public class CaltanorServerHealthCheck : IConnectorHealthCheck
 
       return telemetry.ServerStatus switch
       {
-        CaltanorServerStatusDto.NOT_RESPONDING => new ValueTuple<HealthCheckStatusDto, string>(
+        CaltanorServerStatusDto.NOT_RESPONDING => (
           HealthCheckStatusDto.CRITICAL, "CALTANOR Server is not responding. Ensure the WebConsole URL " + config.CaltanorServerTarget.WebConsoleUri + " is correct and no Firewall is blocking the request."),
-        CaltanorServerStatusDto.STARTING => new ValueTuple<HealthCheckStatusDto, string>(
+        CaltanorServerStatusDto.STARTING => (
           HealthCheckStatusDto.HEALTHY, "CALTANOR Server is starting up. Check again in a few minutes."),
-        CaltanorServerStatusDto.UNHEALTHY => new ValueTuple<HealthCheckStatusDto, string>(HealthCheckStatusDto.CRITICAL,
+        CaltanorServerStatusDto.UNHEALTHY => (HealthCheckStatusDto.CRITICAL,
           "CALTANOR Server is responding but is in an unhealthy state. Please check the logs of the CALTANOR Server for errors."),
-        CaltanorServerStatusDto.FULLY_STARTED => new ValueTuple<HealthCheckStatusDto, string>(HealthCheckStatusDto.HEALTHY,
+        CaltanorServerStatusDto.FULLY_STARTED => (HealthCheckStatusDto.HEALTHY,
           "CALTANOR Server is fully started and healthy."),
-        CaltanorServerStatusDto.WEB_CONSOLE_NOT_SUPPORTED => new ValueTuple<HealthCheckStatusDto, string>(
+        CaltanorServerStatusDto.WEB_CONSOLE_NOT_SUPPORTED => (
           HealthCheckStatusDto.SKIPPED, "Version of CALTANOR Server does not support telemetry collection and health checks."),
         _ => throw new ArgumentOutOfRangeException(nameof(CaltanorServerStatusDto))
       };
     }
     catch (Exception e)
     {
-      return new ValueTuple<HealthCheckStatusDto, string>(HealthCheckStatusDto.CRITICAL, "An unexpected error occurred during this check: " + e.Message);
+      return (HealthCheckStatusDto.CRITICAL, "An unexpected error occurred during this check: " + e.Message);
     }
   }
 }
