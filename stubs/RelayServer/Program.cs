@@ -209,7 +209,7 @@ app.Map("/{tenant}/relay/{target}/{**rest}", async (HttpContext context, string 
         return Results.Problem($"Tenant {tenant} has no target {target}", statusCode: StatusCodes.Status404NotFound);
 
     var path = $"/{target}/{rest}{context.Request.QueryString}";
-    var error = await forwarder.SendAsync(context, $"http://{tenant}.relay.app", tunnel.Invoker,
+    var error = await forwarder.SendAsync(context, $"http://{tenant}{SharedConstants.RELAY_TARGET_TENANT_DOMAIN_POSTFIX}", tunnel.Invoker,
         new ForwarderRequestConfig { Version = System.Net.HttpVersion.Version20, VersionPolicy = HttpVersionPolicy.RequestVersionExact },
         new PathTransformer(path));
     if (error != ForwarderError.None)
